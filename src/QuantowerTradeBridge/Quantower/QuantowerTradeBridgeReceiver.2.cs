@@ -24,9 +24,9 @@ namespace QuantowerTradeBridge.Quantower
             var lastPipeErrorLogTicks = 0L;
             while (!token.IsCancellationRequested)
             {
-                // Pipe input is accepted only while Tradovate is the leader. For any other leader
+                // Pipe input is accepted only while NT8 is the leader. For any other leader
                 // the loop idles and checks again every 250 ms.
-                if (leaderPlatform != BridgePlatform.Tradovate)
+                if (leaderPlatform != BridgeLeaderPlatform.NT8)
                 {
                     Thread.Sleep(250);
                     continue;
@@ -58,7 +58,7 @@ namespace QuantowerTradeBridge.Quantower
                     {
                         // The leader platform is checked again per line, so switching leader drops
                         // the current connection.
-                        if (leaderPlatform != BridgePlatform.Tradovate)
+                        if (leaderPlatform != BridgeLeaderPlatform.NT8)
                         {
                             break;
                         }

@@ -25,7 +25,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
 
         // Opens and modifies on an instrument detached after a flatten are not mirrored, while
         // cancels still go through so followers can clean up.
-        if ((message.Action == OrderAction.OPEN || message.Action == OrderAction.MODIFY) &&
+        if ((message.Action == OrderAction.SUBMIT || message.Action == OrderAction.MODIFY) &&
             IsQuantowerLeaderInstrumentDetached(message.Instrument))
         {
             Audit("Q_LEADER_SKIP detached_after_flatten action=" + message.Action + " leaderOrder=" + message.LeaderOrderID + " instrument=" + message.Instrument);
@@ -83,7 +83,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
 
         // Only opens above the 1e-7 tolerance create coverage; the quantity is stored signed,
         // positive for buy and negative for sell.
-        if (message.Action == OrderAction.OPEN && message.Quantity > 1e-7)
+        if (message.Action == OrderAction.SUBMIT && message.Quantity > 1e-7)
         {
             double sign = IsBuySide(message.Side) ? Math.Abs(message.Quantity) : -Math.Abs(message.Quantity);
             quantowerLeaderEntryCoverageByOrder[message.LeaderOrderID] = new QuantowerLeaderEntryCoverage(message.Instrument, sign);

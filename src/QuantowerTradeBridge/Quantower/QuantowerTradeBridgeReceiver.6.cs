@@ -115,7 +115,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             // Returning early keeps the group and its map entries, so the survivor cancel is tried
             // again about every 250 ms until the attempt limit is reached.
             if(group.SurvivorCancelAttempts<FallbackOcoMaxCancelAttempts) return;
-            RaiseAlert(BridgeAlertSeverity.Error,"FALLBACK_OCO_CANCEL_FAILED",group.AccountID,group.Instrument,
+            RaiseAlert(BridgeAlertSeverity.Critical,"FALLBACK_OCO_CANCEL_FAILED",group.AccountID,group.Instrument,
                 "The other bracket leg filled, but the remaining "+survivorLabel+" order could not be cancelled after "+group.SurvivorCancelAttempts+" attempts ("+cancelFailure+"). Cancel it manually - it can open a new position if it fills.",false);
         }
         // Cleanup runs after a successful cancel and also once the retry limit has been reached

@@ -125,7 +125,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         string accountId,
         string instrument,
         string message,
-        bool disableCopy)
+        bool disableCopy = false)
     {
         var alert = new BridgeAlert
         {

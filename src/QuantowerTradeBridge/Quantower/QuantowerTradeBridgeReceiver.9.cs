@@ -178,6 +178,11 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         public bool IsComplete => StopLeg is not null && TargetLeg is not null;
         public bool Promoted { get; set; }
         public bool Taken { get; set; }
+        // The leg that stands for the pair in logs and ownership checks, and the map keys of its
+        // two legs (empty while a leg is missing).
+        public ScaledTradeLeg? Leg => StopLeg ?? TargetLeg;
+        public string StopMapKey => StopLeg?.MapKey ?? string.Empty;
+        public string TakeMapKey => TargetLeg?.MapKey ?? string.Empty;
     }
 
     private sealed class ScaledTradeLeg

@@ -62,7 +62,7 @@ namespace QuantowerTradeBridge.Quantower
                         profile.AccountID,
                         message.Instrument,
                         "Account is risk locked: " + GetRiskReason(profile.AccountID),
-                        alreadyPopped: false);
+                        disableCopy: false);
                     continue;
                 }
 
@@ -85,7 +85,7 @@ namespace QuantowerTradeBridge.Quantower
                             profile.AccountID,
                             leg.Message.Instrument,
                             "Cannot resolve symbol for copied order " + message.LeaderOrderID + ".",
-                            alreadyPopped: true);
+                            disableCopy: true);
                         continue;
                     }
 
@@ -766,7 +766,7 @@ namespace QuantowerTradeBridge.Quantower
                     leg.Message.Instrument,
                     "Bracket order failed for leader order " + leg.Message.LeaderOrderID + ": " + resultText +
                     ". The follower position may have NO stop/target - check it.",
-                    alreadyPopped: true);
+                    disableCopy: true);
                 return;
             }
 

@@ -79,7 +79,7 @@ namespace QuantowerTradeBridge.Quantower
         private readonly ConcurrentDictionary<string, double> ignoredMismatches = new ConcurrentDictionary<string, double>();
         private readonly ConcurrentDictionary<string, DateTime> pendingMismatchAlerts = new ConcurrentDictionary<string, DateTime>();
         private volatile string quantowerLeaderAccount = string.Empty;
-        private volatile BridgeLeaderPlatform leaderPlatform = BridgeLeaderPlatform.Tradovate;
+        private volatile BridgeLeaderPlatform leaderPlatform = BridgeLeaderPlatform.NT8;
         private volatile bool quantowerLeaderEventsSubscribed = false;
         private int messageProcessingDepth = 0;
         private int emergencyFlattenInFlight = 0;
@@ -205,10 +205,10 @@ namespace QuantowerTradeBridge.Quantower
             // A value of 1 arms the panic path again for this run.
             Volatile.Write(ref panicArmed, 1);
 
-            // Orders arrive either over the inbound pipe for a Tradovate leader or from a local
+            // Orders arrive either over the inbound pipe for an NT8 leader or from a local
             // Quantower leader account; exactly one of the two feeds is started, and the reverse
             // pipe runs only with the local leader.
-            if (leaderPlatform == BridgeLeaderPlatform.Tradovate)
+            if (leaderPlatform == BridgeLeaderPlatform.NT8)
             {
                 // LongRunning gives each loop its own thread so blocking pipe reads and sleeps do
                 // not starve the thread pool.

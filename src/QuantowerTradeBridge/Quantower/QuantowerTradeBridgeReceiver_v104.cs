@@ -25,7 +25,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
     private void StageOrPlaceBracket(ScaledTradeLeg leg, FollowerAccountProfile profile, Account account, Symbol symbol)
     {
         TradeMessage message = leg.Message;
-        string bracketKey = GetMapKey(message.ParentLeaderOrderID, profile.AccountID) + "|" + leg.LegSymbol;
+        string bracketKey = MapKey(message.ParentLeaderOrderID, profile.AccountID) + "|" + leg.LegSymbol;
         // A pair already handed to execution can still take its missing half until
         // CheckPendingBracketExecutions sets Taken. After that point the leg falls through and is
         // staged as a new pair.
@@ -81,7 +81,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                         combined, profile, account, symbol,
                         leg.Message.Side.Equals("SELL", StringComparison.OrdinalIgnoreCase) ? "SELL" : "BUY",
                         DateTime.UtcNow.Ticks,
-                        GetMapKey(message.ParentLeaderOrderID, profile.AccountID));
+                        MapKey(message.ParentLeaderOrderID, profile.AccountID));
                     Audit("BRACKET_SIBLING_ALREADY_PLACED account=" + profile.AccountID + " parent=" + message.ParentLeaderOrderID + " leaderOrder=" + message.LeaderOrderID + " type=" + message.OrderType);
                     return;
                 }
@@ -135,7 +135,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         // message.
         var primaryLeg = completed.StopLeg!;
         string entrySide = primaryLeg.Message.Side.Equals("SELL", StringComparison.OrdinalIgnoreCase) ? "SELL" : "BUY";
-        string entryMapKey = GetMapKey(completed.ParentLeaderOrderId, profile.AccountID);
+        string entryMapKey = MapKey(completed.ParentLeaderOrderId, profile.AccountID);
         // This assignment replaces any execution already stored under bracketKey. Unlike the
         // sibling and promote paths, it adds no GUID suffix.
         pendingBracketExecutions[bracketKey] = new PendingBracketExecution(
@@ -226,7 +226,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
     {
         // Staged legs carry map keys built from the leader order ID and account. The modified
         // leader order's key is therefore matched as a prefix against each staged leg.
-        string annotationMapKey = GetMapKey(message.LeaderOrderID, profile.AccountID);
+        string annotationMapKey = MapKey(message.LeaderOrderID, profile.AccountID);
         List<PendingBracket> candidatePairs = new();
         foreach (var pending in PendingBrackets.Values)
         {
@@ -384,7 +384,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             }
             string missing = pending.StopLeg is null ? "STOP" : "TARGET";
             string entrySide = sourceLeg.Message.Side.Equals("SELL", StringComparison.OrdinalIgnoreCase) ? "SELL" : "BUY";
-            string promoteMapKey = GetMapKey(pending.ParentLeaderOrderId, profile.AccountID);
+            string promoteMapKey = MapKey(pending.ParentLeaderOrderId, profile.AccountID);
             // A suffixed key avoids replacing an execution already queued under the same bracket
             // key.
             string promoteKey = pendingBracketExecutions.ContainsKey(entry.Key) ? entry.Key + "|" + Guid.NewGuid().ToString("N") : entry.Key;
@@ -606,7 +606,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     PlaceBracketFallbackOrder(singleLeg, profile, singleRequest);
                     // The lone placed leg is recorded so that a late sibling can pair with it and
                     // skip what is already working.
-                    placedSingleBracketLegs[GetMapKey(pending.ParentLeaderOrderId, profile.AccountID) + "|" + execution.LegSymbol] = pending;
+                    placedSingleBracketLegs[MapKey(pending.ParentLeaderOrderId, profile.AccountID) + "|" + execution.LegSymbol] = pending;
                     continue;
                 }
                 {

@@ -1,0 +1,5 @@
+namespace TradeBridge.Shared;
+
+public sealed class ExecutedCommandRegistry
+{
+}
