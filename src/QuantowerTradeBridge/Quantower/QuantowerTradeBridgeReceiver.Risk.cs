@@ -15,6 +15,18 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         throw new NotImplementedException("issue 6");
     }
 
+    /// <summary>UnlockAccount command: lifts the account's risk lock by hand (IsManuallyUnlocked).</summary>
+    private void UnlockAccountRisk(FollowerAccountProfile profile, string reason)
+    {
+        throw new NotImplementedException("issue 6");
+    }
+
+    /// <summary>Fills the risk figures and limits of a status-file account entry.</summary>
+    private void FillAccountRiskStatus(AccountRuntimeStatus status, FollowerAccountProfile profile, Account account)
+    {
+        throw new NotImplementedException("issue 6");
+    }
+
     /// <summary>
     /// Decides whether a copied leg may go to the account and how much of it. A locked account only
     /// takes legs that reduce its position.
