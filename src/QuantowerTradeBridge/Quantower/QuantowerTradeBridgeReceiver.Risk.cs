@@ -15,16 +15,58 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         throw new NotImplementedException("issue 6");
     }
 
-    /// <summary>UnlockAccount command: lifts the account's risk lock by hand (IsManuallyUnlocked).</summary>
+    /// <summary>
+    /// UnlockAccount command: lifts the account's risk lock by hand. IsManuallyUnlocked keeps the
+    /// risk pass from locking it again for the same breach in this period.
+    /// </summary>
     private void UnlockAccountRisk(FollowerAccountProfile profile, string reason)
     {
-        throw new NotImplementedException("issue 6");
+        AccountRiskState state = RiskStates.GetOrAdd(profile.AccountID, _ => new AccountRiskState
+        {
+            RiskPeriodStart = GetRiskPeriodStart(DateTime.Now, profile.DailyLossResetTime)
+        });
+        lock (state.Sync)
+        {
+            state.Disabled = false;
+            state.IsManuallyUnlocked = true;
+            state.DisableReason = string.Empty;
+            state.RiskStatus = "Safe";
+            state.RiskReason = "Unlocked manually: " + reason;
+        }
+
+        MarkRiskStateDirty();
+        Audit("RISK_UNLOCK account=" + profile.AccountID + " reason=" + reason);
     }
 
-    /// <summary>Fills the risk figures and limits of a status-file account entry.</summary>
+    /// <summary>Fills the risk limits and the lock state of a status-file account entry.</summary>
     private void FillAccountRiskStatus(AccountRuntimeStatus status, FollowerAccountProfile profile, Account account)
     {
-        throw new NotImplementedException("issue 6");
+        status.DailyProfitTarget = profile.DailyProfitTarget;
+        status.DailyMaxLoss = profile.DailyMaxLoss;
+        status.TrailingDrawdownLimit = profile.TrailingDrawdownLimit;
+        status.AccountBalanceFloor = profile.AccountBalanceFloor;
+        status.DailyLossResetTime = profile.DailyLossResetTime;
+        status.RiskWarningBuffer = profile.RiskWarningBuffer;
+        status.ContractLimit = profile.ContractLimit;
+        status.ContractWarningBuffer = profile.ContractWarningBuffer;
+        status.MaxOpenPositions = profile.MaxOpenPositions;
+        status.MaxOpenContracts = profile.MaxOpenContracts;
+        status.AutoDisableNearLimit = profile.AutoDisableNearLimit;
+        status.NearLimitAction = profile.NearLimitAction;
+        status.HardLimitAction = profile.HardLimitAction;
+        status.RiskStatus = "Safe";
+        if (RiskStates.TryGetValue(profile.AccountID, out AccountRiskState state))
+        {
+            lock (state.Sync)
+            {
+                status.IsDisabled = state.Disabled && !state.IsManuallyUnlocked;
+                status.DisableReason = state.DisableReason;
+                status.RiskStatus = state.RiskStatus;
+                status.RiskReason = state.RiskReason;
+                status.TrailingDrawdownFloor = state.TrailingDrawdownFloor;
+                status.DistanceToRiskLimit = state.DistanceToRiskLimit;
+            }
+        }
     }
 
     /// <summary>
