@@ -25,7 +25,7 @@ internal sealed class BridgeHarness : IDisposable
         { ""AccountID"": ""SIM-F1"", ""Multiplier"": 1 }, { ""AccountID"": ""SIM-F2"", ""Multiplier"": 0.5 } ] }";
 
     public readonly string DataDir = Path.Combine(Path.GetTempPath(), "qtb-test-" + Guid.NewGuid().ToString("N"));
-    public readonly QuantowerTradeBridgeReceiver Receiver;
+    public QuantowerTradeBridgeReceiver Receiver { get; private set; }
     private bool running;
 
     public BridgeHarness(string configJson = DefaultConfig)
@@ -61,6 +61,17 @@ internal sealed class BridgeHarness : IDisposable
     {
         Receiver.Stop();
         running = false;
+    }
+
+    /// <summary>A new receiver instance on the same platform and data folder, as after a host restart.</summary>
+    public void Restart()
+    {
+        if (running)
+        {
+            Stop();
+        }
+        Receiver = new QuantowerTradeBridgeReceiver();
+        Start();
     }
 
     public static Account Account(string name) => Core.Instance.Accounts.First(a => a.Name == name);

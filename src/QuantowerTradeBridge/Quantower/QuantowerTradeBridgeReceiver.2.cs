@@ -510,6 +510,8 @@ namespace QuantowerTradeBridge.Quantower
                     // position per pair is tracked.
                     positionEntryTimes[entryKey] = DateTime.UtcNow.Ticks;
                     positionEntrySides[entryKey] = position.Side == Side.Buy ? "Buy" : "Sell";
+                    // The open position is kept whole for the exit-fill capture and exit candidates.
+                    followerPositionJournalStates[entryKey] = new FollowerPositionJournalState(positionEntrySides[entryKey], Math.Abs(position.Quantity), ReadPositionAveragePrice(position), positionEntryTimes[entryKey]);
                 }
                 QueueTradeHistorySync(account, symbol);
                 CountDailyTradeForNewPosition(position, account, symbol);
