@@ -322,7 +322,6 @@ public sealed class Core
             double closedQty = Math.Min(Math.Abs(heldSigned), Math.Abs(fillSigned));
             double pnl = (price - position.OpenPrice) * Math.Sign(heldSigned) * closedQty * order.Symbol.PointValue;
             AddTrade(order, closedQty, price, pnl, PositionImpactType.Closing);
-            order.PositionId = position.Id;
             if (Math.Abs(after) > 1e-9 && Math.Sign(after) == Math.Sign(heldSigned))
             {
                 position.Quantity = Math.Abs(after);
@@ -345,7 +344,6 @@ public sealed class Core
             // Adding to the position moves its average price.
             position.OpenPrice = (position.OpenPrice * position.Quantity + price * order.TotalQuantity) / (position.Quantity + order.TotalQuantity);
             position.Quantity += order.TotalQuantity;
-            order.PositionId = position.Id;
             AddTrade(order, order.TotalQuantity, price, 0, PositionImpactType.Opening);
             Position updated = position;
             events.Add(updated.RaiseUpdated);
@@ -363,7 +361,6 @@ public sealed class Core
                 OpenPrice = price,
                 OpenTime = DateTime.UtcNow
             };
-            order.PositionId = opened.Id;
             positions.Add(opened);
             AddTrade(order, Math.Abs(after), price, 0, PositionImpactType.Opening);
             events.Add(() => PositionAdded?.Invoke(opened));

@@ -121,6 +121,7 @@ public sealed class Order : IOrder
     public TimeInForce TimeInForce { get; internal set; }
     public string Comment { get; internal set; } = string.Empty;
     public string GroupId { get; internal set; } = string.Empty;
+    /// <summary>The position an order was placed for (the receiver reads it as the order's parent); a fill does not set it.</summary>
     public string PositionId { get; internal set; }
     public DateTime CloseTime { get; internal set; }
 

@@ -86,6 +86,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         {
             SuppressReconciliation();
             Audit("EMERGENCY_FLATTEN_START reason=" + reason);
+            DetachQuantowerLeaderInstruments(reason);
             // Staged and queued brackets go first, so none of them is placed onto a position that
             // is being closed.
             RemovePendingBracketsForAccount(null, "emergency_flatten");
