@@ -81,6 +81,20 @@ while ((line = Console.ReadLine()) != null)
                 quoted.SetQuote(Number(words[2]), Number(words[3]), words.Length > 4 ? Number(words[4]) : Number(words[2]));
                 Print("QUOTE " + quoted.Name + " bid=" + quoted.Bid + " ask=" + quoted.Ask + " last=" + quoted.Last);
                 break;
+            case "account":
+                // account <account> <balance|cash|netliq|buyingpower> <value>: the broker's figures for the account.
+                var figures = FindAccount(words[1]);
+                var figure = Number(words[3]);
+                switch (words[2].ToLowerInvariant())
+                {
+                    case "balance": figures.Balance = figure; break;
+                    case "cash": figures.CashValue = figure; break;
+                    case "netliq": figures.NetLiquidation = figure; break;
+                    case "buyingpower": figures.BuyingPower = figure; break;
+                    default: throw new InvalidOperationException("no account figure " + words[2]);
+                }
+                Print("ACCOUNT " + figures.Name + " balance=" + figures.Balance + " cash=" + figures.CashValue + " netliq=" + figures.NetLiquidation + " buyingpower=" + figures.BuyingPower);
+                break;
             case "orders":
                 foreach (var order in core.Orders) Print("  " + Describe(order));
                 Print("ORDERS " + core.Orders.Count());
@@ -103,7 +117,8 @@ while ((line = Console.ReadLine()) != null)
             case "help":
                 Print("place <account> <symbol> <buy|sell> <qty> [market | limit <price> | stop <price>] [comment]");
                 Print("modify <orderId> <qty> [price] | fill <orderId> [price] | cancel <orderId>");
-                Print("quote <symbol> <bid> <ask> [last] | orders | positions | stop | run | quit");
+                Print("quote <symbol> <bid> <ask> [last] | account <account> <balance|cash|netliq|buyingpower> <value>");
+                Print("orders | positions | stop | run | quit");
                 break;
             default:
                 Print("unknown action: " + words[0] + " (type help)");

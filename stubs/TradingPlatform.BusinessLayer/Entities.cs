@@ -43,6 +43,13 @@ public sealed class Account
     public string Id { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public string ConnectionId { get; set; } = "SimulatorConnection";
+
+    // The broker's account figures, as the host (or a test) reports them; a figure the broker
+    // does not report stays 0.
+    public double Balance { get; set; }
+    public double CashValue { get; set; }
+    public double NetLiquidation { get; set; }
+    public double BuyingPower { get; set; }
 }
 
 public sealed class Quote
