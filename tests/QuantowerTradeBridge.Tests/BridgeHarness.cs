@@ -132,6 +132,21 @@ internal sealed class BridgeHarness : IDisposable
         return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
     }
 
+    /// <summary>The Control Center's heartbeat file, as the Control Center writes it.</summary>
+    public static void WriteHeartbeat(bool isActive, DateTime utc)
+    {
+        Directory.CreateDirectory(TradeBridgePaths.StatusDirectory);
+        File.WriteAllText(TradeBridgePaths.ControlCenterHeartbeatPath,
+            ControlCenterSimpleJson.SerializeHeartbeat(new ControlCenterHeartbeat { IsActive = isActive, TimestampUtcTicks = utc.Ticks }));
+    }
+
+    /// <summary>A fresh active heartbeat, and the receiver's control loop has opened the order gate.</summary>
+    public void ActivateControlCenter()
+    {
+        WriteHeartbeat(true, DateTime.UtcNow);
+        Assert.True(WaitUntil(() => Get<bool>("isControlCenterActive")));
+    }
+
     public static bool WaitUntil(Func<bool> condition, int timeoutMs = 5000)
     {
         var watch = Stopwatch.StartNew();

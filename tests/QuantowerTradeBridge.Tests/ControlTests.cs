@@ -12,13 +12,6 @@ namespace QuantowerTradeBridge.Tests;
 /// <summary>The Control Center link: heartbeat gate, command files and acks, status and alerts files.</summary>
 public class ControlTests
 {
-    private static void WriteHeartbeat(bool isActive, DateTime utc)
-    {
-        Directory.CreateDirectory(TradeBridgePaths.StatusDirectory);
-        File.WriteAllText(TradeBridgePaths.ControlCenterHeartbeatPath,
-            ControlCenterSimpleJson.SerializeHeartbeat(new ControlCenterHeartbeat { IsActive = isActive, TimestampUtcTicks = utc.Ticks }));
-    }
-
     private static string WriteCommand(string file, string id, string action, string account = "", string platform = "Quantower", long created = -1)
     {
         Directory.CreateDirectory(TradeBridgePaths.QuantowerCommandDirectory);
@@ -80,7 +73,7 @@ public class ControlTests
         bridge.Call("ProcessRawMessage", BridgeHarness.Message("SUBMIT", "L-DROPPED", "ES", "BUY", 1));
         Assert.DoesNotContain("L-DROPPED", bridge.AuditText());
 
-        WriteHeartbeat(true, DateTime.UtcNow);
+        BridgeHarness.WriteHeartbeat(true, DateTime.UtcNow);
         Assert.True(BridgeHarness.WaitUntil(() => bridge.AuditText().Contains("CONTROL_CENTER active=True")));
         bridge.Call("ProcessRawMessage", BridgeHarness.Message("SUBMIT", "L-PASSED", "ES", "BUY", 1));
         var audit = bridge.AuditText();
@@ -96,11 +89,11 @@ public class ControlTests
     public void AStaleOrInactiveHeartbeatClosesTheGate(bool isActive, int ageSeconds)
     {
         using var bridge = new BridgeHarness();
-        WriteHeartbeat(true, DateTime.UtcNow);
+        BridgeHarness.WriteHeartbeat(true, DateTime.UtcNow);
         bridge.Start();
         Assert.True(BridgeHarness.WaitUntil(() => bridge.Get<bool>("isControlCenterActive")));
 
-        WriteHeartbeat(isActive, DateTime.UtcNow.AddSeconds(-ageSeconds));
+        BridgeHarness.WriteHeartbeat(isActive, DateTime.UtcNow.AddSeconds(-ageSeconds));
         Assert.True(BridgeHarness.WaitUntil(() => !bridge.Get<bool>("isControlCenterActive")));
         Assert.Contains("CONTROL_CENTER active=False", bridge.AuditText());
         bridge.Call("ProcessRawMessage", BridgeHarness.Message("SUBMIT", "L-LATE", "ES", "BUY", 1));

@@ -20,7 +20,7 @@ public class LeaderTests
     {
         var bridge = new BridgeHarness(LeaderConfig);
         bridge.Start();
-        bridge.Set("isControlCenterActive", true);
+        bridge.ActivateControlCenter();
         return bridge;
     }
 
