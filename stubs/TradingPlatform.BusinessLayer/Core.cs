@@ -3,8 +3,8 @@
 // and raises the events the receiver subscribes to as they change. A market order fills at once
 // at the symbol's price; a limit or stop order works until the host fills or cancels it. A fill
 // moves the account's netted position on the symbol (open, add, reduce, close, reverse) and adds a
-// Trade. Events are raised after the lists are updated and outside the lock, so a handler may
-// call back into the platform.
+// Trade. Orders placed together as an OCO group cancel each other on a fill. Events are raised
+// after the lists are updated and outside the lock, so a handler may call back into the platform.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,6 +42,13 @@ public sealed class PlaceOrderRequestParameters
     public string GroupId { get; set; }
 }
 
+/// <summary>How the orders of one PlaceOrders call are linked.</summary>
+public enum GroupOrderType
+{
+    /// <summary>One cancels the other: a fill of one order cancels the others still working.</summary>
+    OCO
+}
+
 public sealed class TradesHistoryRequestParameters
 {
     public DateTime From { get; set; }
@@ -58,6 +65,7 @@ public sealed class Core
     private readonly List<Position> positions = new List<Position>();
     private readonly List<Trade> trades = new List<Trade>();
     private readonly List<string> popups = new List<string>();
+    private readonly List<string[]> ocoGroups = new List<string[]>();
     private long nextId;
 
     public static Core Instance { get; private set; } = new Core();
@@ -120,6 +128,25 @@ public sealed class Core
             Raise(events);
         }
         return result;
+    }
+
+    /// <summary>
+    /// Places the orders as one linked group, one result per request. A market order would fill at
+    /// once and cannot wait in a group, so it is refused.
+    /// </summary>
+    public TradingOperationResult[] PlaceOrders(ICollection<PlaceOrderRequestParameters> requests, GroupOrderType groupType)
+    {
+        var events = new List<Action>();
+        TradingOperationResult[] results;
+        lock (sync)
+        {
+            results = requests.Select(r => string.Equals(r?.OrderTypeId, OrderType.Market, StringComparison.OrdinalIgnoreCase)
+                ? TradingOperationResult.Fail("Market orders cannot be placed in an order group")
+                : PlaceOrderLocked(r, events)).ToArray();
+            ocoGroups.Add(results.Where(r => r.Status == TradingOperationResultStatus.Success).Select(r => r.OrderId).ToArray());
+        }
+        Raise(events);
+        return results;
     }
 
     public TradingOperationResult CancelOrder(Order order)
@@ -307,6 +334,20 @@ public sealed class Core
         order.AveragePrice = price;
         order.FilledQuantity = order.TotalQuantity;
         Close(order, OrderStatus.Filled, events, () => MovePosition(order, price, events));
+        // A filled member of an OCO group cancels the rest of its group.
+        string[] group = ocoGroups.FirstOrDefault(g => g.Contains(order.Id));
+        if (group != null)
+        {
+            ocoGroups.Remove(group);
+            foreach (string id in group)
+            {
+                Order other = FindWorking(id);
+                if (other != null)
+                {
+                    Close(other, OrderStatus.Cancelled, events);
+                }
+            }
+        }
     }
 
     private void MovePosition(Order order, double price, List<Action> events)

@@ -618,7 +618,26 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     RaiseAlert(BridgeAlertSeverity.Critical, "BRACKET_BUILD_FAILED", profile.AccountID, execution.LegSymbol, "The stop/target bracket for an open follower position could not be built. The position has NO copied stop/target.");
                     continue;
                 }
-                Audit("BRACKET_FALLBACK_DIRECT account=" + profile.AccountID + " parent=" + pending.ParentLeaderOrderId + " symbol=" + execution.LegSymbol + " reason=native_oco_disabled");
+                // With native OCO on and neither leg working yet, the platform links the pair
+                // itself; the legs' ids are mapped in the background, and that wait falls back to
+                // a local OCO pair if they never appear. A refused group call may still have
+                // placed one leg, so the group is cleared before the direct placement below.
+                bool legWorking = IsLegAlreadyPlaced(stopLeg) || IsLegAlreadyPlaced(targetLeg);
+                if (nativeOcoEnabled && !legWorking)
+                {
+                    CancelEmergencyStopLoss(account, symbol);
+                    if (PlaceOrdersAsNativeOco(new List<PlaceOrderRequestParameters> { stopRequest, targetRequest }))
+                    {
+                        Audit("BRACKET_NATIVE_OCO account=" + profile.AccountID + " parent=" + pending.ParentLeaderOrderId + " symbol=" + execution.LegSymbol + " group=" + ocoGroup);
+                        StoreExpectedOrderState(stopLeg.MapKey, profile.AccountID, symbol.Name, stopRequest);
+                        StoreExpectedOrderState(targetLeg.MapKey, profile.AccountID, symbol.Name, targetRequest);
+                        PendingBracket nativeRecord = new PendingBracket(pending.ParentLeaderOrderId, profile.AccountID, execution.LegSymbol) { StopLeg = stopLeg, TargetLeg = targetLeg };
+                        _ = ResolveBracketOcoMappingAsync(nativeRecord, ocoGroup, profile.AccountID, execution.LegSymbol, account, symbol, profile);
+                        continue;
+                    }
+                    CancelPossiblyPartialBracket(ocoGroup, profile.AccountID, pending.ParentLeaderOrderId);
+                }
+                Audit("BRACKET_FALLBACK_DIRECT account=" + profile.AccountID + " parent=" + pending.ParentLeaderOrderId + " symbol=" + execution.LegSymbol + " reason=" + (!nativeOcoEnabled ? "native_oco_disabled" : legWorking ? "leg_already_working" : "native_oco_failed"));
                 // The emergency stop is cancelled before the copied stop is placed, so the two
                 // stops never both work at once.
                 CancelEmergencyStopLoss(account, symbol);

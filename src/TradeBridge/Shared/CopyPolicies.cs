@@ -10,9 +10,21 @@ public static class PlaceRetryPolicy
         CheckExistingThenRetry
     }
 
-    public static Decision Decide(string resultText, bool isMarket) => throw new NotImplementedException("issue 3");
+    /// <summary>
+    /// A clear rejection is final: the same request would be refused again. Only a timeout, whose
+    /// order may have reached the broker, is retried, and only after looking for that order. A
+    /// market order that got through has usually filled already and no longer shows as working, so
+    /// the look-up could not find it and a retry would double the position: it is not retried.
+    /// </summary>
+    public static Decision Decide(string resultText, bool isMarket) =>
+        IsAmbiguous(resultText) && !isMarket ? Decision.CheckExistingThenRetry : Decision.DoNotRetry;
 
-    public static bool IsAmbiguous(string resultText) => throw new NotImplementedException("issue 3");
+    /// <summary>A timed-out request: the platform gave no answer, so the order's fate is unknown.</summary>
+    public static bool IsAmbiguous(string resultText)
+    {
+        string text = (resultText ?? string.Empty).ToLowerInvariant();
+        return text.Contains("timeout") || text.Contains("timed out") || text.Contains("time out");
+    }
 }
 
 public static class RiskReduction
