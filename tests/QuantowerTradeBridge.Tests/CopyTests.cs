@@ -194,6 +194,7 @@ public class CopyTests
         Assert.Equal(leaderOrder.OrderId, BridgeHarness.Core.Orders.Single().Id);
         Assert.Empty(BridgeHarness.Core.Positions);
         Assert.True(BridgeHarness.WaitUntil(() => bridge.AuditText().Contains("FLATTEN_VERIFIED account=SIM-F2")));
+        Assert.Contains("CLOSE_POSITION account=SIM-F2 symbol=MES qty=5 ", bridge.AuditText());
         Assert.Contains("EMERGENCY_FLATTEN_DONE reason=Leader requested FLATTEN.", bridge.AuditText());
     }
 

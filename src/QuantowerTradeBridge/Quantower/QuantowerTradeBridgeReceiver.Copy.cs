@@ -357,10 +357,12 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         foreach (Position position in GetOpenPositions(account))
         {
             string symbolName = SafeSymbolName(GetSymbol(position));
+            // Read before closing: the platform zeroes the position once it is closed.
+            double quantity = SignedPositionSize(position);
             try
             {
                 TradingOperationResult result = Core.Instance.ClosePosition(position);
-                Audit("CLOSE_POSITION account=" + accountId + " symbol=" + symbolName + " qty=" + SignedPositionSize(position) + " reason=" + reason + " result=" + ResultText(result));
+                Audit("CLOSE_POSITION account=" + accountId + " symbol=" + symbolName + " qty=" + quantity + " reason=" + reason + " result=" + ResultText(result));
                 if (!IsSuccess(result))
                 {
                     RaiseAlert(BridgeAlertSeverity.Critical, "FLATTEN_CLOSE_FAILED", accountId, symbolName, "Could not close the position: " + ResultText(result) + ". Close it manually.", false);
