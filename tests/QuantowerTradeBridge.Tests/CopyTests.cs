@@ -21,7 +21,7 @@ public class CopyTests
     {
         var bridge = new BridgeHarness(config);
         bridge.Start();
-        bridge.Set("isControlCenterActive", true);
+        bridge.ActivateControlCenter();
         return bridge;
     }
 
@@ -56,7 +56,7 @@ public class CopyTests
 
         // Until the Control Center is active, order messages are dropped unseen.
         Pipe(bridge, Msg("SUBMIT", "L0", "BUY", 1));
-        bridge.Set("isControlCenterActive", true);
+        bridge.ActivateControlCenter();
         bridge.Call("ProcessRawMessage", "{ not a message");
         var stale = Msg("SUBMIT", "L1", "BUY", 1);
         stale.TimestampTicks = DateTime.UtcNow.AddSeconds(-10).Ticks;
