@@ -101,6 +101,13 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             return; // Debounce not finished
         }
 
+        // A working emergency stop already protects the position. The in-flight marker lapses
+        // after 5 s, so without this check every later look would place another stop.
+        if (Core.Instance.Orders.Any(o => SameAccount(GetAccount(o), account) && SameSymbol(GetSymbol(o), symbol) && IsWorkingOrder(o) && IsEmergencyStopLossOrder(o, account, symbol)))
+        {
+            return;
+        }
+
         // Check inflight
         if (EmergencySlInFlight.TryGetValue(key, out long inflightTicks))
         {
