@@ -29,7 +29,7 @@ public class ProtectionTests
     private static void StartWithControlCenter(BridgeHarness bridge)
     {
         bridge.Start();
-        bridge.Set("isControlCenterActive", true);
+        bridge.ActivateControlCenter();
     }
 
     /// <summary>The user's own trade on the account, as the host places it.</summary>
@@ -77,7 +77,7 @@ public class ProtectionTests
         Assert.Contains("HEARTBEAT_RESTORED", bridge.AuditText());
 
         // An accepted leader message arms it, and the next silence flattens again.
-        bridge.Set("isControlCenterActive", true);
+        bridge.ActivateControlCenter();
         LeaderState(bridge, "NQ", 0);
         Assert.True(BridgeHarness.WaitUntil(() => BridgeHarness.Net("SIM-F1", "ES") == 0, 3000));
         Assert.Equal(2, Alerts(bridge, "HEARTBEAT_LOST"));

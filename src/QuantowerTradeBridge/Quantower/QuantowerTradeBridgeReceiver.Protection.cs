@@ -30,6 +30,9 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                 if (leaderPlatform != BridgeLeaderPlatform.NT8)
                 {
                     Interlocked.Exchange(ref lastMessageStopwatchTicks, now);
+                    // Its counterpart for the local leader: followers still holding positions or
+                    // orders after the leader has stayed flat are cleaned up once.
+                    CheckQuantowerLeaderFlatCleanup();
                     continue;
                 }
 
