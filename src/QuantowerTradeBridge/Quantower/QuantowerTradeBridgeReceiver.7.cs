@@ -281,8 +281,10 @@ namespace QuantowerTradeBridge.Quantower
                 var parentOrderId = leg.Message.ParentLeaderOrderID;
                 if (!string.IsNullOrEmpty(parentOrderId) && !string.IsNullOrEmpty(newFollowerOrderId))
                 {
-                    var accountKey = parentOrderId + "|" + profile.AccountID;
-                    if (FallbackOcoGroups.TryGetValue(accountKey, out var group))
+                    // Group keys begin with account and parent, then the pair's first order ids.
+                    var accountKey = profile.AccountID + "|" + parentOrderId + "|";
+                    var group = FallbackOcoGroups.Values.FirstOrDefault(g => g.Key.StartsWith(accountKey, StringComparison.Ordinal));
+                    if (group != null)
                     {
                         var orderTypeStr = leg.Message.OrderType.ToString();
                         // The fallback OCO group is matched on the enum name: "Limit" is the
