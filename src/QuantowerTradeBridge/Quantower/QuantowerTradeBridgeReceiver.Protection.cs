@@ -285,7 +285,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         long nowTicks = DateTime.UtcNow.Ticks;
         if (lastReconcileSubmitTicks.TryGetValue(difference.Key, out long lastTicks) && TimeSpan.FromTicks(nowTicks - lastTicks).TotalMilliseconds < ReconcileResubmitGuardMs)
         {
-            return difference.Symbol.Name + ": a corrective order was sent moments ago";
+            return difference.Symbol.Name + ": a correction was tried moments ago and is not repeated yet";
         }
 
         lastReconcileSubmitTicks[difference.Key] = nowTicks;
