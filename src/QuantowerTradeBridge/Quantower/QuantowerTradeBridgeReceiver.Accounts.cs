@@ -89,12 +89,13 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
     /// </summary>
     private bool IsFollowerAccount(Account? account)
     {
-        if (account == null)
-        {
-            return false;
-        }
+        return account != null && FindFollowerProfile(account) != null;
+    }
 
-        return GetProfilesSnapshot().Any(p =>
+    /// <summary>The profile that names the account by Id or Name, unless it is the local leader's.</summary>
+    private FollowerAccountProfile? FindFollowerProfile(Account account)
+    {
+        return GetProfilesSnapshot().FirstOrDefault(p =>
             (account.Id.Equals(p.AccountID, StringComparison.OrdinalIgnoreCase) || account.Name.Equals(p.AccountID, StringComparison.OrdinalIgnoreCase))
             && !IsQuantowerLeaderProfile(p));
     }

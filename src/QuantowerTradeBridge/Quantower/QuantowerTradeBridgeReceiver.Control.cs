@@ -221,13 +221,6 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         }
     }
 
-    private FollowerAccountProfile? FindFollowerProfile(Account account)
-    {
-        return GetProfilesSnapshot().FirstOrDefault(p =>
-            (account.Id.Equals(p.AccountID, StringComparison.OrdinalIgnoreCase) || account.Name.Equals(p.AccountID, StringComparison.OrdinalIgnoreCase))
-            && !IsQuantowerLeaderProfile(p));
-    }
-
     /// <summary>
     /// One entry per platform account, follower or not, with its positions and working orders;
     /// followers add their risk figures. Written whole under a temporary name and moved into place,
