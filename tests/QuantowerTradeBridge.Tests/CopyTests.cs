@@ -104,6 +104,21 @@ public class CopyTests
     }
 
     [Fact]
+    public void ASecondBracketOfTheSameEntryIsPlacedBesideTheFirst()
+    {
+        using var bridge = Started(@"{ ""Followers"": [ { ""AccountID"": ""SIM-F1"", ""Multiplier"": 1 } ] }");
+        Submit(bridge, Msg("SUBMIT", "E1", "BUY", 2, "LIMIT", limit: 4990));
+        Submit(bridge, Msg("SUBMIT", "S1", "SELL", 1, "STOP", stop: 4980, parent: "E1"));
+        Submit(bridge, Msg("SUBMIT", "T1", "SELL", 1, "LIMIT", limit: 5010, parent: "E1"));
+        Submit(bridge, Msg("SUBMIT", "S2", "SELL", 1, "STOP", stop: 4970, parent: "E1"));
+        Submit(bridge, Msg("SUBMIT", "T2", "SELL", 1, "LIMIT", limit: 5020, parent: "E1"));
+
+        BridgeHarness.Core.FillOrder(Single("SIM-F1", "ES"));
+        Assert.True(BridgeHarness.WaitUntil(() => BridgeHarness.Orders("SIM-F1").Length == 4));
+        Assert.Equal(new[] { 4970d, 4980d }, BridgeHarness.Orders("SIM-F1").Where(o => o.OrderTypeId == OrderType.Stop).Select(o => o.TriggerPrice).OrderBy(p => p));
+    }
+
+    [Fact]
     public void ModifyMovesTheCopiesAndCancelRemovesThem()
     {
         using var bridge = Started();

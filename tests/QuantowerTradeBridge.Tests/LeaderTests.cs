@@ -94,12 +94,35 @@ public class LeaderTests
     }
 
     [Fact]
+    public void AMessageWhoseWriteFailsOnADroppedPeerGoesToTheNextPeer()
+    {
+        var first = new NamedPipeServerStream("QuantowerTradeBridgeReversePipe", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        using var bridge = StartLeader();
+        Assert.True(first.WaitForConnectionAsync().Wait(5000));
+        new StreamReader(first).ReadLine();
+        // The peer goes away just after a heartbeat, so the next write, the leader's order, fails.
+        first.Dispose();
+        var leaderOrder = Place("SIM-LEADER", Side.Buy, 1, OrderType.Limit, 4990);
+
+        using var next = new NamedPipeServerStream("QuantowerTradeBridgeReversePipe", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        Assert.True(next.WaitForConnectionAsync().Wait(5000));
+        using var reader = new StreamReader(next);
+        var read = System.Threading.Tasks.Task.Run(() => ReadUntil(reader, m => m.Action != OrderAction.HEARTBEAT));
+        Assert.True(read.Wait(3000));
+        Assert.Equal((OrderAction.SUBMIT, leaderOrder.Id), (read.Result.Action, read.Result.LeaderOrderID));
+        Assert.Contains("REVERSE_PIPE_WAIT", bridge.AuditText());
+    }
+
+    [Fact]
     public void AFilledLeaderOrderIsNotSentAsCancelButACancelledOneIs()
     {
         using var bridge = StartLeader();
         var filled = Place("SIM-LEADER", Side.Buy, 1, OrderType.Limit, 4990);
-        var cancelled = Place("SIM-LEADER", Side.Buy, 1, OrderType.Stop, 5010);
+        var cancelled = Place("SIM-LEADER", Side.Buy, 2, OrderType.Stop, 5010);
         BridgeHarness.Core.FillOrder(filled);
+        // The broker reports a partial fill of the stop before its remainder is cancelled.
+        typeof(Order).GetProperty("FilledQuantity").SetValue(cancelled, 1d);
+        typeof(Order).GetProperty("AveragePrice").SetValue(cancelled, 5010d);
         BridgeHarness.Core.CancelOrder(cancelled);
 
         var audit = bridge.AuditText();

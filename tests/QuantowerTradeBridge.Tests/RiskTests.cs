@@ -214,6 +214,17 @@ public class RiskTests
     }
 
     [Theory]
+    [InlineData("-$250.50", -250.5)]
+    [InlineData("($1,250.50)", -1250.5)]
+    [InlineData("$25,177.50", 25177.5)]
+    public void AccountMetricTextKeepsTheSignOfALoss(string text, double expected)
+    {
+        var args = new object[] { text, 0d };
+        Assert.True((bool)Invoke(null, "TryExtractNumber", args));
+        Assert.Equal(expected, (double)args[1], 6);
+    }
+
+    [Theory]
     [InlineData("25,177", ".", 25177, true)]
     [InlineData("25.177,50", ".", 25177.5, false)]
     [InlineData("25,177.50", ",", 25177.5, false)]

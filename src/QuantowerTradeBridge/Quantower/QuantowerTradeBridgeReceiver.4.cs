@@ -330,6 +330,13 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             return true;
         }
 
+        // A cancelled, rejected or expired order is not filled, even with a partial fill behind it:
+        // its remainder is gone, so the followers' copies must go as well.
+        if (!IsWorkingOrder(order))
+        {
+            return false;
+        }
+
         // A positive average price or a filled quantity is treated as filled, even when the status
         // text does not say Filled. With no total quantity, any fill counts.
         if (SafeNumber(ReadProperty<double>(order, "AveragePrice")) > 0)
@@ -731,8 +738,9 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             position.Updated -= OnQuantowerPositionUpdated;
             PublishQuantowerLeaderStateSync(position);
         }
-        catch
+        catch (Exception ex)
         {
+            Audit("Q_LEADER_POSITION_REMOVED_ERROR position=" + GetId(position) + " error=" + ex.Message);
         }
     }
 

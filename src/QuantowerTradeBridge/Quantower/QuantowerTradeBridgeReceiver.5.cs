@@ -281,6 +281,8 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
     private void OutboundBridgePipeLoop(CancellationToken token, string pipeName, ConcurrentQueue<TradeMessage> queue, string auditPrefix)
     {
         long lastErrorTicks = 0;
+        // A message whose write failed is kept here and written first on the next connection.
+        TradeMessage? message = null;
         while (!token.IsCancellationRequested)
         {
             // The reverse pipe stays idle unless this platform is the leader, polling every 250
@@ -305,9 +307,10 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     {
                         break;
                     }
-                    if (queue.TryDequeue(out TradeMessage? message))
+                    if (message != null || queue.TryDequeue(out message))
                     {
                         writer.WriteLine(TradeMessageJson.Serialize(message));
+                        message = null;
                     }
                     else
                     {

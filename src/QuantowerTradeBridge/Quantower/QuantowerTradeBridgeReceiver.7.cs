@@ -442,14 +442,15 @@ namespace QuantowerTradeBridge.Quantower
             var sign = signedPosition > 0 ? 1 : -1;
             foreach (var target in targets)
             {
+                // Both the mini and the micro of the family count: scaling may give one of each.
                 var targetRoot = ExtractRootSymbol(target.Symbol);
-                if (!targetRoot.Equals(root, StringComparison.OrdinalIgnoreCase))
+                if (!targetRoot.Equals(family.MiniSymbol, StringComparison.OrdinalIgnoreCase) && !targetRoot.Equals(family.MicroSymbol, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
 
-                // The family was already resolved from root, so only the micro flag is read here.
-                // Every target counted has the same root, so this flag matches the source root.
+                // The family was already resolved from root, so only the micro flag is read here,
+                // for this target's own root.
                 TryGetContractFamily(targetRoot, out var _f, out isMicro);
                 var quantityInMicros = isMicro ? Math.Abs(target.Quantity) : Math.Abs(target.Quantity) * family.MicroPerMini;
                 equivalentMicros += quantityInMicros;
@@ -459,7 +460,8 @@ namespace QuantowerTradeBridge.Quantower
             var filtered = new List<PositionTarget>();
             foreach (var target in targets)
             {
-                if (!ExtractRootSymbol(target.Symbol).Equals(root, StringComparison.OrdinalIgnoreCase))
+                var targetRoot = ExtractRootSymbol(target.Symbol);
+                if (!targetRoot.Equals(family.MiniSymbol, StringComparison.OrdinalIgnoreCase) && !targetRoot.Equals(family.MicroSymbol, StringComparison.OrdinalIgnoreCase))
                 {
                     filtered.Add(target);
                 }

@@ -1002,7 +1002,19 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             return false;
         }
 
-        return TryParseFlexibleNumber(match.Value, out value);
+        if (!TryParseFlexibleNumber(match.Value, out value))
+        {
+            return false;
+        }
+
+        // A loss may put the currency symbol between the minus sign and the digits ("-$250") or
+        // stand in parentheses ("($250)"), where the span above holds no sign.
+        if (value > 0 && Regex.IsMatch(text.Substring(0, match.Index), @"(-\p{Sc}|\(\p{Sc}?)\s*$"))
+        {
+            value = -value;
+        }
+
+        return true;
     }
 
     private static bool TryParseFlexibleNumber(string text, out double value)

@@ -136,9 +136,10 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         var primaryLeg = completed.StopLeg!;
         string entrySide = primaryLeg.Message.Side.Equals("SELL", StringComparison.OrdinalIgnoreCase) ? "SELL" : "BUY";
         string entryMapKey = MapKey(completed.ParentLeaderOrderId, profile.AccountID);
-        // This assignment replaces any execution already stored under bracketKey. Unlike the
-        // sibling and promote paths, it adds no GUID suffix.
-        pendingBracketExecutions[bracketKey] = new PendingBracketExecution(
+        // As on the sibling and promote paths, an execution already queued under bracketKey keeps
+        // its entry: this one takes a GUID suffix, and both are placed.
+        string executionKey = pendingBracketExecutions.ContainsKey(bracketKey) ? bracketKey + "|" + Guid.NewGuid().ToString("N") : bracketKey;
+        pendingBracketExecutions[executionKey] = new PendingBracketExecution(
             completed,
             profile,
             account,
