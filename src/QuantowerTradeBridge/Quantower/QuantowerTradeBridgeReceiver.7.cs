@@ -444,7 +444,7 @@ namespace QuantowerTradeBridge.Quantower
             {
                 // Both the mini and the micro of the family count: scaling may give one of each.
                 var targetRoot = ExtractRootSymbol(target.Symbol);
-                if (!targetRoot.Equals(family.MiniSymbol, StringComparison.OrdinalIgnoreCase) && !targetRoot.Equals(family.MicroSymbol, StringComparison.OrdinalIgnoreCase))
+                if (!SameContractFamily(target.Symbol, instrument))
                 {
                     continue;
                 }
@@ -460,8 +460,7 @@ namespace QuantowerTradeBridge.Quantower
             var filtered = new List<PositionTarget>();
             foreach (var target in targets)
             {
-                var targetRoot = ExtractRootSymbol(target.Symbol);
-                if (!targetRoot.Equals(family.MiniSymbol, StringComparison.OrdinalIgnoreCase) && !targetRoot.Equals(family.MicroSymbol, StringComparison.OrdinalIgnoreCase))
+                if (!SameContractFamily(target.Symbol, instrument))
                 {
                     filtered.Add(target);
                 }
