@@ -351,7 +351,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         {
             PendingBracket pending = entry.Value;
             // A pair waits at least 2000 ms from creation before it is promoted.
-            if (pending is null || (DateTime.UtcNow - pending.CreatedUtc).TotalMilliseconds < 2000)
+            if (pending is null || (DateTime.UtcNow - pending.CreatedUtc).TotalMilliseconds < IncompleteBracketMaxWaitMs)
             {
                 continue;
             }
@@ -391,7 +391,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             string promoteKey = pendingBracketExecutions.ContainsKey(entry.Key) ? entry.Key + "|" + Guid.NewGuid().ToString("N") : entry.Key;
             pendingBracketExecutions[promoteKey] = new PendingBracketExecution(pending, profile, account, symbol, entrySide, DateTime.UtcNow.Ticks, promoteMapKey);
             PendingBrackets.TryRemove(new KeyValuePair<string, PendingBracket>(entry.Key, pending));
-            Audit("BRACKET_INCOMPLETE_PROMOTED account=" + pending.AccountId + " parent=" + pending.ParentLeaderOrderId + " symbol=" + pending.LegSymbol + " missing=" + missing + " waitedMs=" + 2000);
+            Audit("BRACKET_INCOMPLETE_PROMOTED account=" + pending.AccountId + " parent=" + pending.ParentLeaderOrderId + " symbol=" + pending.LegSymbol + " missing=" + missing + " waitedMs=" + IncompleteBracketMaxWaitMs);
             if (pending.StopLeg is null)
             {
                 RaiseAlert(BridgeAlertSeverity.Warning, "BRACKET_STOP_MISSING", pending.AccountId, pending.LegSymbol, "The leader's take-profit arrived without its stop order. The take-profit is placed on its own; check that the position has a stop.");
@@ -521,7 +521,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     // Flat and unmapped: wait up to 5000 ms from queueing. After that, wait
                     // indefinitely while any order on the symbol is still working, logging this
                     // only once.
-                    if (elapsedMs <= 5000)
+                    if (elapsedMs <= BracketExecutionMaxWaitMs)
                     {
                         continue;
                     }
@@ -550,7 +550,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                         "BRACKET_DROPPED",
                         execution.Profile.AccountID,
                         execution.LegSymbol,
-                        "The leader's stop/target bracket was discarded because the follower had no position within " + 5000 + " ms." + (orderStillWorking ? " The follower still has a working order on this symbol: if it fills, the position will have NO copied stop/target." : string.Empty));
+                        "The leader's stop/target bracket was discarded because the follower had no position within " + BracketExecutionMaxWaitMs + " ms." + (orderStillWorking ? " The follower still has a working order on this symbol: if it fills, the position will have NO copied stop/target." : string.Empty));
                     continue;
                 }
             }

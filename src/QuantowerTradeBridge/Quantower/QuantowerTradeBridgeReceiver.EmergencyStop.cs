@@ -96,7 +96,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         // same unprotected position is seen again at least 5000 ms later. Every earlier exit that
         // finds protection clears the entry, so each new unprotected spell starts the 5 s wait
         // again.
-        if ((DateTime.UtcNow - new DateTime(firstSeen, DateTimeKind.Utc)).TotalMilliseconds < 5000)
+        if ((DateTime.UtcNow - new DateTime(firstSeen, DateTimeKind.Utc)).TotalMilliseconds < EmergencySlPlacementDelayMs)
         {
             return; // Debounce not finished
         }

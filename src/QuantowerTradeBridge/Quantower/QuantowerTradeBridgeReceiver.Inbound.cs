@@ -715,7 +715,7 @@ namespace QuantowerTradeBridge.Quantower
 
             var key = FollowerPositionJournalKey(account, symbol);
             var nowUtc = DateTime.UtcNow;
-            var scheduledUtc = nowUtc.AddMilliseconds(5000);
+            var scheduledUtc = nowUtc.AddMilliseconds(TradeHistorySyncDelayMs);
             lock (pendingSyncs)
             {
                 DateTime pendingUntil;
@@ -740,10 +740,10 @@ namespace QuantowerTradeBridge.Quantower
             {
                 try
                 {
-                    // The 5 s delay matches scheduledUtc, so the marker expires at about the
+                    // The delay matches scheduledUtc, so the marker expires at about the
                     // moment the sync fires. Cancelling cts ends the wait with
                     // OperationCanceledException, which is swallowed below.
-                    await Task.Delay(5000, token);
+                    await Task.Delay(TradeHistorySyncDelayMs, token);
                     if (token.IsCancellationRequested)
                     {
                         return;
@@ -777,7 +777,7 @@ namespace QuantowerTradeBridge.Quantower
                 var now = DateTime.UtcNow;
                 // The query only looks back 10 minutes. A trade older than that when a sync runs
                 // is never picked up by this path.
-                var from = now.AddMinutes(-10);
+                var from = now.AddMinutes(-TradeHistoryLookbackMinutes);
                 var to = now;
 
                 var requestParams = new TradesHistoryRequestParameters
@@ -849,7 +849,7 @@ namespace QuantowerTradeBridge.Quantower
                 // After the third failure the id stays in loggedTradeIds, so the trade is not
                 // retried again. The count lasts for the life of the process: for example,
                 // failures 1 to 3 release the id, and failure 4 keeps it blocked.
-                if (failures > 3)
+                if (failures > MaxTradeLogRetries)
                 {
                     return;
                 }

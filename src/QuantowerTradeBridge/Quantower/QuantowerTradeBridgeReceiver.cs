@@ -226,8 +226,8 @@ namespace QuantowerTradeBridge.Quantower
             riskTask = Task.Factory.StartNew(() => RiskLoop(cts.Token), cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             controlTask = Task.Factory.StartNew(() => ControlLoop(cts.Token), cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             fallbackOcoWatchdogTask = Task.Factory.StartNew(() => FallbackOcoWatchdogLoop(cts.Token), cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-            Log("QuantowerTradeBridgeReceiver v1.61 running. LeaderPlatform=" + leaderPlatform + ".", StrategyLoggingLevel.Info);
-            Audit("START receiver version=1.61 leaderPlatform=" + leaderPlatform + " inboundPipe=" + PipeName + " outboundPipe=" + ReversePipeName + " config=" + FollowerConfigPath + " limitChaseProtection=" + EnableLimitChaseProtection + " crossedLimitToMarket=" + CrossedLimitToMarket + " maxSlippageTicks=" + MaxSlippageTicks);
+            Log("QuantowerTradeBridgeReceiver v" + TradeBridgeInfo.Version + " running. LeaderPlatform=" + leaderPlatform + ".", StrategyLoggingLevel.Info);
+            Audit("START receiver version=" + TradeBridgeInfo.Version + " leaderPlatform=" + leaderPlatform + " inboundPipe=" + PipeName + " outboundPipe=" + ReversePipeName + " config=" + FollowerConfigPath + " limitChaseProtection=" + EnableLimitChaseProtection + " crossedLimitToMarket=" + CrossedLimitToMarket + " maxSlippageTicks=" + MaxSlippageTicks);
         }
 
         protected override void OnStop()
