@@ -420,9 +420,8 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                 if (calculated > 0) slTicks = calculated;
             }
         }
-        // With no positive tick count from either source, FallbackOcoMaxCancelAttempts is used as
-        // the distance in ticks.
-        if (slTicks <= 0) slTicks = FallbackOcoMaxCancelAttempts;
+        // With no positive tick count from either source, the stop is placed 20 ticks away.
+        if (slTicks <= 0) slTicks = 20;
 
         // A Sell stop sits below the average price and a Buy stop above it. Example: average 5000,
         // 4 ticks of 0.25 gives a Sell stop at 4999.

@@ -1024,9 +1024,9 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             return false;
         }
 
-        // The ambiguous-text set is capped by reusing this count as an upper bound, so repeated
-        // unusual metric strings cannot grow the set without limit.
-        if (magnitudeAmbiguous && ambiguousMetricTextLogged.Count < FallbackOcoMaxCancelAttempts)
+        // The ambiguous-text set is capped at 20 entries, so repeated unusual metric strings
+        // cannot grow the set without limit.
+        if (magnitudeAmbiguous && ambiguousMetricTextLogged.Count < 20)
         {
             ambiguousMetricTextLogged.TryAdd($"{text?.Trim()} -> {value.ToString("R", CultureInfo.InvariantCulture)}", 0);
         }

@@ -551,9 +551,9 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             }
             placeRetry++;
             Audit("PLACE_RETRY_WAIT account=" + profile.AccountID + " leaderOrder=" + message.LeaderOrderID + " attempt=" + placeRetry + " prevResult=" + outcomeText);
-            // The wait grows linearly with the attempt number: one window before the first retry,
-            // two before the second.
-            Thread.Sleep(NewPositionCountWindowSeconds * placeRetry);
+            // The wait grows linearly with the attempt number: 30 ms before the first retry, 60 ms
+            // before the second.
+            Thread.Sleep(30 * placeRetry);
             // The flatten and suppression state is checked again after sleeping, because either
             // can begin during the wait.
             if (Volatile.Read(ref emergencyFlattenInFlight) == 1 || IsReconciliationSuppressed())

@@ -28,10 +28,8 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         Symbol symbol,
         FollowerAccountProfile profile)
     {
-        // Polls up to FallbackOcoMaxCancelAttempts times at 250 ms each, so the wait is about 250
-        // ms times that count. Example: 8 attempts gives roughly 2 seconds before the timeout path
-        // runs.
-        for (int attempt = 0; attempt < FallbackOcoMaxCancelAttempts; attempt++)
+        // Polls up to 20 times at 250 ms each, so the timeout path runs after about 5 seconds.
+        for (int attempt = 0; attempt < 20; attempt++)
         {
             await Task.Delay(250);
             // A leg counts as mapped if it is already in OrderIdMap or if the resolver can find
