@@ -393,9 +393,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                 var journalKey = FollowerPositionJournalKey(account, symbol);
                 var comment = ReadProperty<object>(order, "Comment")?.ToString() ?? string.Empty;
                 string signalId = string.Empty;
-                // The prefix is written as the literal "QTB|", but the slice uses
-                // MapSource.Length. The two agree only while MapSource is "QTB".
-                if (comment.StartsWith("QTB|"))
+                if (comment.StartsWith(MapSource + "|"))
                 {
                     signalId = comment.Substring(MapSource.Length + 1);
                 }
@@ -463,7 +461,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             var comment = ReadProperty<object>(order, "Comment")?.ToString() ?? string.Empty;
             string leaderOrderId = string.Empty;
 
-            if (comment.StartsWith("QTB|"))
+            if (comment.StartsWith(MapSource + "|"))
             {
                 // For bridge comments the second field is taken as the leader order id. For map
                 // keys the first field is used.
@@ -589,7 +587,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                 var journalKey = FollowerPositionJournalKey(account, symbol);
                 var comment = ReadProperty<object>(order, "Comment")?.ToString() ?? string.Empty;
                 string signalId = string.Empty;
-                if (comment.StartsWith("QTB|"))
+                if (comment.StartsWith(MapSource + "|"))
                 {
                     signalId = comment.Substring(MapSource.Length + 1);
                 }
@@ -619,7 +617,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         var commentString = ReadProperty<object>(order, "Comment")?.ToString() ?? string.Empty;
         string leaderOrderId = string.Empty;
 
-        if (commentString.StartsWith("QTB|"))
+        if (commentString.StartsWith(MapSource + "|"))
         {
             var parts = commentString.Split('|');
             if (parts.Length > 1)
@@ -720,7 +718,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             var comment = ReadProperty<object>(order, "Comment")?.ToString() ?? string.Empty;
             string matchedSignalId = string.Empty;
 
-            if (comment.StartsWith("QTB|"))
+            if (comment.StartsWith(MapSource + "|"))
             {
                 matchedSignalId = comment.Substring(MapSource.Length + 1);
             }

@@ -332,7 +332,7 @@ namespace QuantowerTradeBridge.Quantower
                 Price = price,
                 TriggerPrice = triggerPrice,
                 Slippage = Math.Max(0, MaxSlippageTicks),
-                Comment = "QTB|" + mapKey,
+                Comment = MapSource + "|" + mapKey,
                 GroupId = forcedGroupId ?? ("QTB-" + mapKey + "-" + Guid.NewGuid().ToString("N")),
             };
         }

@@ -330,7 +330,7 @@ namespace QuantowerTradeBridge.Quantower
             var deadline = DateTime.UtcNow.AddMilliseconds(Math.Max(50, timeoutMs));
             while (DateTime.UtcNow < deadline)
             {
-                var commentPrefix = "QTB|" + fullMapKey;
+                var commentPrefix = MapSource + "|" + fullMapKey;
                 // Prefer the order whose comment carries this map key. The group id is only a
                 // fallback, because several orders may share one group.
                 var order = Core.Instance.Orders.FirstOrDefault(o =>

@@ -249,7 +249,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         string comment = ReadProperty<string>(order, "Comment") ?? string.Empty;
         // Orders tagged with this comment prefix were placed by the bridge itself and are never
         // treated as leader orders, which prevents copying them back in a loop.
-        if (comment.StartsWith("QTB|", StringComparison.Ordinal))
+        if (comment.StartsWith(MapSource + "|", StringComparison.Ordinal))
         {
             return false;
         }
