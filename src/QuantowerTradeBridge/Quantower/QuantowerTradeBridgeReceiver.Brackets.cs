@@ -31,12 +31,11 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         // staged as a new pair.
         if (pendingBracketExecutions.TryGetValue(bracketKey, out var executing) && executing?.Pending is not null)
         {
-            var execPending = executing.Pending;
             bool addedLate = false;
             // Taken and both leg slots are only changed under the PendingBracket's own lock. The
             // placement loop sets Taken under that same lock, so a leg never joins a pair that is
             // already being placed.
-            lock (execPending)
+            lock (executing.Pending)
             {
                 // Only an empty slot is filled. A second STOP for a slot that already holds one
                 // falls through to the staging path below.
@@ -50,7 +49,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     else if (message.OrderType == TargetOrderType.LIMIT && executing.Pending.TargetLeg is null)
                     {
                         executing.Pending.TargetLeg = leg;
-            addedLate = true;
+                        addedLate = true;
                     }
                 }
             }

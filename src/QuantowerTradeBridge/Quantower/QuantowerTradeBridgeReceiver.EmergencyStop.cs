@@ -665,8 +665,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             // Both maps are cleared before the fill check, so a filled order also stops being
             // tracked.
             quantowerLeaderSnapshots.TryRemove(orderId, out previous);
-            byte ignored;
-            submittedQuantowerLeaderOrders.TryRemove(orderId, out ignored);
+            submittedQuantowerLeaderOrders.TryRemove(orderId, out _);
             // The last stored snapshot is preferred, since the removed order's properties may
             // already be cleared.
             QuantowerLeaderOrderSnapshot snapshot = previous ?? QuantowerLeaderOrderSnapshot.FromOrder(order);

@@ -84,7 +84,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         }
         // When both legs have gone there is nothing left to cancel, so the group is dropped
         // without inferring a fill, even if one leg's removed status says Filled.
-        if(!stopVisible && !targetVisible) { FallbackOcoGroup removedGroup; FallbackOcoGroups.TryRemove(group.Key,out removedGroup); return; }
+        if(!stopVisible && !targetVisible) { FallbackOcoGroups.TryRemove(group.Key,out _); return; }
         // A leg that vanished with a Cancelled or unknown status does not count as a fill, so the
         // survivor is kept and the group is checked again on the next pass.
         if(!stopFilled && !targetFilled) return;
@@ -121,13 +121,11 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         // Cleanup runs after a successful cancel and also once the retry limit has been reached
         // and the alert has gone out, so a survivor that could not be cancelled is no longer
         // watched.
-        FallbackOcoGroup stale; FallbackOcoGroups.TryRemove(group.Key,out stale);
-        string removedKey;
-        OrderIdMap.TryRemove(group.StopMapKey,out removedKey);
-        OrderIdMap.TryRemove(group.TargetMapKey,out removedKey);
-        ExpectedOrderState removedExpected;
-        ExpectedOrderStates.TryRemove(group.StopMapKey,out removedExpected);
-        ExpectedOrderStates.TryRemove(group.TargetMapKey,out removedExpected);
+        FallbackOcoGroups.TryRemove(group.Key,out _);
+        OrderIdMap.TryRemove(group.StopMapKey,out _);
+        OrderIdMap.TryRemove(group.TargetMapKey,out _);
+        ExpectedOrderStates.TryRemove(group.StopMapKey,out _);
+        ExpectedOrderStates.TryRemove(group.TargetMapKey,out _);
     }
     /// <summary>
     /// Marks the filled leg's signal as the last filled signal for this account and symbol, and

@@ -130,12 +130,8 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             }
         }
 
-        long entryTicks = 0;
         var entryKey = FollowerPositionJournalKey(tradeAccount, symbol);
-        if (positionEntryTimes.TryGetValue(entryKey, out var etVal))
-        {
-            entryTicks = etVal;
-        }
+        positionEntryTimes.TryGetValue(entryKey, out var entryTicks);
 
         var impactTypeTrade = ReadProperty<object>(trade, "PositionImpactType")?.ToString() ?? string.Empty;
         bool isOpeningFill = impactTypeTrade.IndexOf("Opening", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -157,24 +153,20 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             }
         }
 
-        // Entry state is only written for opening fills. The entryTicks == 0 part of the condition
-        // adds no effect of its own.
-        if (isOpeningFill || entryTicks == 0)
+        // Entry state is only written for opening fills.
+        if (isOpeningFill)
         {
-            if (isOpeningFill)
+            positionEntryTimes[entryKey] = timestampTicks;
+            positionEntrySides[entryKey] = side;
+            // A non-positive price is not stored, so the manual PnL fallback below never
+            // divides or multiplies by a zero entry.
+            if (price > 0)
             {
-                positionEntryTimes[entryKey] = timestampTicks;
-                positionEntrySides[entryKey] = side;
-                // A non-positive price is not stored, so the manual PnL fallback below never
-                // divides or multiplies by a zero entry.
-                if (price > 0)
-                {
-                    positionEntryPrices[entryKey] = price;
-                }
-                if (!string.IsNullOrEmpty(signalId))
-                {
-                    positionEntrySignalIds[entryKey] = signalId;
-                }
+                positionEntryPrices[entryKey] = price;
+            }
+            if (!string.IsNullOrEmpty(signalId))
+            {
+                positionEntrySignalIds[entryKey] = signalId;
             }
         }
 
@@ -487,11 +479,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
 
             if (!string.IsNullOrEmpty(leaderOrderId))
             {
-                var state = ReadProperty<object>(order, "Status")?.ToString() ?? string.Empty;
-                if (string.IsNullOrWhiteSpace(state))
-                {
-                    state = string.Empty;
-                }
+                var status = ReadProperty<object>(order, "Status")?.ToString() ?? string.Empty;
 
                 var qty = SafeNumber(ReadProperty<double>(order, "TotalQuantity"));
                 if (qty <= 0)
@@ -514,15 +502,14 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     mult = profile.Multiplier;
                 }
 
-                var statusNorm = state;
                 // Any final status other than Filled, Cancelled or Rejected, including an empty
                 // one, is recorded as Cancelled for a removed order.
-                if (string.IsNullOrWhiteSpace(statusNorm) ||
-                    (!statusNorm.Equals("Filled", StringComparison.OrdinalIgnoreCase) &&
-                     !statusNorm.Equals("Cancelled", StringComparison.OrdinalIgnoreCase) &&
-                     !statusNorm.Equals("Rejected", StringComparison.OrdinalIgnoreCase)))
+                if (string.IsNullOrWhiteSpace(status) ||
+                    (!status.Equals("Filled", StringComparison.OrdinalIgnoreCase) &&
+                     !status.Equals("Cancelled", StringComparison.OrdinalIgnoreCase) &&
+                     !status.Equals("Rejected", StringComparison.OrdinalIgnoreCase)))
                 {
-                    statusNorm = "Cancelled";
+                    status = "Cancelled";
                 }
 
                 var orderIdKey = GetId(order);
@@ -530,8 +517,8 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                 {
                     // Remembers the final status by follower order id for later lookups after the
                     // order leaves the platform list.
-                    RemovedOrderStatuses[orderIdKey] = statusNorm;
-                    if (statusNorm.Equals("Rejected", StringComparison.OrdinalIgnoreCase))
+                    RemovedOrderStatuses[orderIdKey] = status;
+                    if (status.Equals("Rejected", StringComparison.OrdinalIgnoreCase))
                     {
                         // A rejected order's signal mapping is dropped so the signal is no longer
                         // linked to a dead follower order.
@@ -551,7 +538,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     AccountID = account.Name,
                     Instrument = SafeSymbolName(GetSymbol(order)),
                     Platform = "Quantower",
-                    State = statusNorm,
+                    State = status,
                     TimestampUtcTicks = DateTime.UtcNow.Ticks,
                     Quantity = qty,
                     Price = price,

@@ -766,19 +766,18 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             return false;
         }
 
-        var capturedNames = names;
         // The cache stores a full re-search rather than a resolved property path, so a cached
         // entry stays correct if the object shape differs. If that search fails, the throw removes
         // the entry on the next read.
         MetricCache.TryAdd(cacheKey, acct =>
         {
-            var s = new HashSet<string>(capturedNames.Select(NormalizeMetricName), StringComparer.OrdinalIgnoreCase);
-            if (!TryReadMetricRecursive(acct, s, 0, out var v))
+            var wanted = new HashSet<string>(names.Select(NormalizeMetricName), StringComparer.OrdinalIgnoreCase);
+            if (!TryReadMetricRecursive(acct, wanted, 0, out var metricValue))
             {
                 throw new InvalidOperationException("Metric not found");
             }
 
-            return v;
+            return metricValue;
         });
 
         return true;

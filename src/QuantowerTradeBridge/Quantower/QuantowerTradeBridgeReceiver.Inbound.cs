@@ -596,28 +596,21 @@ namespace QuantowerTradeBridge.Quantower
                         catch
                         {
                         }
-                        FollowerPositionJournalState ignored;
-                        followerPositionJournalStates.TryRemove(followerPositionKey, out ignored);
-                        long ignoredTicks;
-                        positionEntryTimes.TryRemove(followerPositionKey, out ignoredTicks);
-                        string ignoredSide;
-                        positionEntrySides.TryRemove(followerPositionKey, out ignoredSide);
-                        // The entry signal id map holds strings, so it reuses the string out
-                        // variable. The same goes for the other string-valued maps below.
-                        positionEntrySignalIds.TryRemove(followerPositionKey, out ignoredSide);
-                        double ignoredEntryPrice;
-                        positionEntryPrices.TryRemove(followerPositionKey, out ignoredEntryPrice);
-                        DateTime ignored2;
+                        followerPositionJournalStates.TryRemove(followerPositionKey, out _);
+                        positionEntryTimes.TryRemove(followerPositionKey, out _);
+                        positionEntrySides.TryRemove(followerPositionKey, out _);
+                        positionEntrySignalIds.TryRemove(followerPositionKey, out _);
+                        positionEntryPrices.TryRemove(followerPositionKey, out _);
                         // Dropping the pending-sync marker lets a new position on this key queue a
                         // history sync straight away.
-                        pendingSyncs.TryRemove(followerPositionKey, out ignored2);
-                        lastFollowerExitCandidatePrice.TryRemove(followerPositionKey, out ignoredEntryPrice);
-                        lastFollowerExitCandidateSide.TryRemove(followerPositionKey, out ignoredSide);
-                        lastFollowerExitCandidateOrderType.TryRemove(followerPositionKey, out ignoredSide);
-                        lastFollowerExitCandidateSignalId.TryRemove(followerPositionKey, out ignoredSide);
-                        lastFollowerExitCandidateTicks.TryRemove(followerPositionKey, out ignoredTicks);
-                        lastFollowerSignalId.TryRemove(followerPositionKey, out ignoredSide);
-                        lastFollowerFilledSignalId.TryRemove(followerPositionKey, out ignoredSide);
+                        pendingSyncs.TryRemove(followerPositionKey, out _);
+                        lastFollowerExitCandidatePrice.TryRemove(followerPositionKey, out _);
+                        lastFollowerExitCandidateSide.TryRemove(followerPositionKey, out _);
+                        lastFollowerExitCandidateOrderType.TryRemove(followerPositionKey, out _);
+                        lastFollowerExitCandidateSignalId.TryRemove(followerPositionKey, out _);
+                        lastFollowerExitCandidateTicks.TryRemove(followerPositionKey, out _);
+                        lastFollowerSignalId.TryRemove(followerPositionKey, out _);
+                        lastFollowerFilledSignalId.TryRemove(followerPositionKey, out _);
                     });
                 }
             }
@@ -748,11 +741,9 @@ namespace QuantowerTradeBridge.Quantower
                     {
                         return;
                     }
-                    // Remove pending flag before syncing so next position update can queue again.
-                    DateTime ignored;
                     // The marker is removed before SyncTradeHistory runs, so an update that
                     // arrives during a slow sync can queue the next one.
-                    pendingSyncs.TryRemove(key, out ignored);
+                    pendingSyncs.TryRemove(key, out _);
                     SyncTradeHistory(account, symbol, connectionId);
                 }
                 catch (OperationCanceledException)

@@ -221,10 +221,9 @@ namespace QuantowerTradeBridge.Quantower
 
             ContractFamily leftFamily;
             ContractFamily rightFamily;
-            bool leftMicro;
             // Roots in the same family count as equal, for example ES and MES. A root outside the
             // table matches only by the exact-root check above.
-            return TryGetContractFamily(leftRoot, out leftFamily, out leftMicro) &&
+            return TryGetContractFamily(leftRoot, out leftFamily, out _) &&
                    TryGetContractFamily(rightRoot, out rightFamily, out _) &&
                    leftFamily.MiniSymbol.Equals(rightFamily.MiniSymbol, StringComparison.OrdinalIgnoreCase) &&
                    leftFamily.MicroSymbol.Equals(rightFamily.MicroSymbol, StringComparison.OrdinalIgnoreCase);
@@ -428,7 +427,6 @@ namespace QuantowerTradeBridge.Quantower
 
             var root = ExtractRootSymbol(instrument);
             ContractFamily family;
-            bool isMicro;
             if (!TryGetContractFamily(root, out family, out _))
             {
                 return targets;
@@ -451,7 +449,7 @@ namespace QuantowerTradeBridge.Quantower
 
                 // The family was already resolved from root, so only the micro flag is read here,
                 // for this target's own root.
-                TryGetContractFamily(targetRoot, out var _f, out isMicro);
+                TryGetContractFamily(targetRoot, out _, out var isMicro);
                 var quantityInMicros = isMicro ? Math.Abs(target.Quantity) : Math.Abs(target.Quantity) * family.MicroPerMini;
                 equivalentMicros += quantityInMicros;
             }

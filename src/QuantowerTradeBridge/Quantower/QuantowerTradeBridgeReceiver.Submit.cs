@@ -375,8 +375,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
 
     private void SubmitForAllFollowersSequential(TradeMessage message)
     {
-        FollowerAccountProfile[] profilesSnapshot = GetProfilesSnapshot();
-        foreach (FollowerAccountProfile profile in profilesSnapshot)
+        foreach (FollowerAccountProfile profile in GetProfilesSnapshot())
         {
             if (IsQuantowerLeaderProfile(profile))
             {
