@@ -75,8 +75,8 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     combined.TargetLeg = message.OrderType == TargetOrderType.STOP ? otherLeg : leg;
                     // If an execution already sits under the plain key, a random suffix keeps that
                     // entry from being overwritten. Both entries are then processed separately.
-                    string fixKey = pendingBracketExecutions.ContainsKey(bracketKey) ? bracketKey + "|" + Guid.NewGuid().ToString("N") : bracketKey;
-                    pendingBracketExecutions[fixKey] = new PendingBracketExecution(
+                    string siblingExecutionKey = pendingBracketExecutions.ContainsKey(bracketKey) ? bracketKey + "|" + Guid.NewGuid().ToString("N") : bracketKey;
+                    pendingBracketExecutions[siblingExecutionKey] = new PendingBracketExecution(
                         combined, profile, account, symbol,
                         leg.Message.Side.Equals("SELL", StringComparison.OrdinalIgnoreCase) ? "SELL" : "BUY",
                         DateTime.UtcNow.Ticks,
@@ -226,7 +226,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
     {
         // Staged legs carry map keys built from the leader order ID and account. The modified
         // leader order's key is therefore matched as a prefix against each staged leg.
-        string annotationMapKey = MapKey(message.LeaderOrderID, profile.AccountID);
+        string modifiedOrderMapKey = MapKey(message.LeaderOrderID, profile.AccountID);
         List<PendingBracket> candidatePairs = new();
         foreach (var pending in PendingBrackets.Values)
         {
@@ -249,10 +249,10 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         {
             lock (pending)
             {
-                foreach (bool stopLeg in new[] { true, false })
+                foreach (bool isStopLeg in new[] { true, false })
                 {
-                    var staged = stopLeg ? pending.StopLeg : pending.TargetLeg;
-                    if (!LegMatchesMapPrefix(staged, annotationMapKey))
+                    var staged = isStopLeg ? pending.StopLeg : pending.TargetLeg;
+                    if (!LegMatchesMapPrefix(staged, modifiedOrderMapKey))
                     {
                         continue;
                     }
@@ -262,7 +262,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     // CheckPendingBracketExecutions.
                     if (replacement is null)
                     {
-                        if (stopLeg) pending.StopLeg = null; else pending.TargetLeg = null;
+                        if (isStopLeg) pending.StopLeg = null; else pending.TargetLeg = null;
                         Audit("STAGED_LEG_DROPPED_TOPOLOGY account=" + profile.AccountID + " leaderOrder=" + message.LeaderOrderID + " key=" + staged!.MapKey);
                         continue;
                     }

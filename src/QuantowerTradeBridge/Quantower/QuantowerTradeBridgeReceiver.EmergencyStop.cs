@@ -220,8 +220,8 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             string key = EmergencySlKey(account, symbol);
             if (activeEmergencyStopOrders.TryGetValue(key, out var activeIds))
             {
-                string entryId = GetId(order);
-                if (!string.IsNullOrEmpty(entryId) && activeIds.ContainsKey(entryId)) return true;
+                string orderId = GetId(order);
+                if (!string.IsNullOrEmpty(orderId) && activeIds.ContainsKey(orderId)) return true;
                 if (!string.IsNullOrEmpty(groupId) && activeIds.ContainsKey(groupId)) return true;
             }
         }
@@ -683,7 +683,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             double qty = SafeNumber(ReadProperty<double>(order, "TotalQuantity"));
             if (qty <= 0) qty = SafeNumber(ReadProperty<double>(order, "Quantity"));
             if (qty <= 0) qty = snapshot.Quantity;
-            double px = ReadQuantowerLeaderDisplayPrice(order, snapshot);
+            double price = ReadQuantowerLeaderDisplayPrice(order, snapshot);
             ExecutionLogger.LogLatency(new OrderLatencyRecord
             {
                 OrderId = orderId,
@@ -694,7 +694,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                 State = "Cancelled",
                 TimestampUtcTicks = DateTime.UtcNow.Ticks,
                 Quantity = qty,
-                Price = px,
+                Price = price,
                 Multiplier = 1.0
             });
 

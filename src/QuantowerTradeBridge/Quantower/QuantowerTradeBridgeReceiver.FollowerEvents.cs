@@ -25,12 +25,12 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         var tradeAccount = GetAccount(trade);
         if (tradeAccount == null || !IsFollowerAccount(tradeAccount)) return false;
 
-        var tradeIdStr = GetId(trade);
-        if (string.IsNullOrWhiteSpace(tradeIdStr)) return false;
+        var tradeId = GetId(trade);
+        if (string.IsNullOrWhiteSpace(tradeId)) return false;
 
         // The prefixed id is the dedup key and the journal ExecutionId, so the same trade always
         // maps to the same record.
-        var executionId = "QTB_QT_" + tradeIdStr;
+        var executionId = "QTB_QT_" + tradeId;
 
         // Check and add happen under one lock so two callers with the same trade cannot both log
         // it.
@@ -98,10 +98,10 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         var commission = feeObj != null ? ReadPnlItemValue(feeObj) : 0;
         var grossPnlObj = ReadProperty<object>(trade, "GrossPnl");
         var realizedPnl = grossPnlObj != null ? ReadPnlItemValue(grossPnlObj) : 0;
-        var tradeTimeDt = ReadProperty<DateTime>(trade, "DateTime");
+        var tradeTime = ReadProperty<DateTime>(trade, "DateTime");
         // A default trade time falls back to the current time, so a missing timestamp is journaled
         // as "now" rather than year one.
-        var timestampTicks = tradeTimeDt != default ? tradeTimeDt.ToUniversalTime().Ticks : DateTime.UtcNow.Ticks;
+        var timestampTicks = tradeTime != default ? tradeTime.ToUniversalTime().Ticks : DateTime.UtcNow.Ticks;
 
         var side = ReadProperty<object>(trade, "Side")?.ToString() ?? string.Empty;
         // With no Side reported, the side is rebuilt from the saved entry side. A closing fill
@@ -111,15 +111,15 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             // Derive the side from the saved entry side and the position impact type
             var impactType = ReadProperty<object>(trade, "PositionImpactType")?.ToString() ?? string.Empty;
             var journalKey = FollowerPositionJournalKey(tradeAccount, symbol);
-            if (positionEntrySides.TryGetValue(journalKey, out var ps) && !string.IsNullOrWhiteSpace(ps))
+            if (positionEntrySides.TryGetValue(journalKey, out var entrySide) && !string.IsNullOrWhiteSpace(entrySide))
             {
                 if (impactType.IndexOf("Closing", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    side = ps.Equals("Buy", StringComparison.OrdinalIgnoreCase) ? "Sell" : "Buy";
+                    side = entrySide.Equals("Buy", StringComparison.OrdinalIgnoreCase) ? "Sell" : "Buy";
                 }
                 else
                 {
-                    side = ps;
+                    side = entrySide;
                 }
             }
             else
@@ -170,14 +170,14 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             }
         }
 
-        var rithmicCheck = ReadProperty<string>(tradeAccount, "ConnectionId") ?? string.Empty;
+        var connectionId = ReadProperty<string>(tradeAccount, "ConnectionId") ?? string.Empty;
         // Rithmic and dxFeed connections are excluded from the manual PnL estimate, so their
         // zero-PnL closes stay zero.
-        bool isRithmic = rithmicCheck.IndexOf("Rithmic", StringComparison.OrdinalIgnoreCase) >= 0 || rithmicCheck.IndexOf("dxFeed", StringComparison.OrdinalIgnoreCase) >= 0;
+        bool isRithmicOrDxFeed = connectionId.IndexOf("Rithmic", StringComparison.OrdinalIgnoreCase) >= 0 || connectionId.IndexOf("dxFeed", StringComparison.OrdinalIgnoreCase) >= 0;
 
         // This estimates realized PnL for a closing fill the platform reported with zero PnL,
         // using the saved entry price.
-        if (realizedPnl == 0 && !isOpeningFill && price > 0 && !isRithmic)
+        if (realizedPnl == 0 && !isOpeningFill && price > 0 && !isRithmicOrDxFeed)
         {
             if (positionEntryPrices.TryGetValue(entryKey, out var fallbackEntryPrice) && fallbackEntryPrice > 0)
             {
@@ -202,10 +202,9 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
 
                 if (fallbackPV > 0 && !double.IsNaN(fallbackPV) && !double.IsInfinity(fallbackPV))
                 {
-                    string savedEntrySide = string.Empty;
-                    positionEntrySides.TryGetValue(entryKey, out savedEntrySide);
+                    positionEntrySides.TryGetValue(entryKey, out var savedEntrySide);
 
-                    // Any saved side other than Buy, including none, is treated as short. Example:
+                    // Any saved side other than Buy is treated as short. Example:
                     // entry 100, exit 102, qty 2, pv 50 gives +200 if long, -200 if short.
                     double directionMultiplier = savedEntrySide.Equals("Buy", StringComparison.OrdinalIgnoreCase) ? 1.0 : -1.0;
                     realizedPnl = (price - fallbackEntryPrice) * directionMultiplier * Math.Abs(quantity) * fallbackPV;
@@ -215,14 +214,14 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             }
         }
 
-        var otRaw = ReadProperty<string>(trade, "OrderTypeId") ?? string.Empty;
+        var orderTypeId = ReadProperty<string>(trade, "OrderTypeId") ?? string.Empty;
         // Keeps only the last dotted segment and strips a trailing "OrderType", so
         // "X.LimitOrderType" becomes "Limit".
-        var cleanOt = string.IsNullOrWhiteSpace(otRaw) ? string.Empty : otRaw.Contains('.') ? otRaw.Split('.').Last() : otRaw;
-        if (cleanOt.EndsWith("OrderType", StringComparison.OrdinalIgnoreCase)) cleanOt = cleanOt.Substring(0, cleanOt.Length - "OrderType".Length);
+        var orderType = string.IsNullOrWhiteSpace(orderTypeId) ? string.Empty : orderTypeId.Contains('.') ? orderTypeId.Split('.').Last() : orderTypeId;
+        if (orderType.EndsWith("OrderType", StringComparison.OrdinalIgnoreCase)) orderType = orderType.Substring(0, orderType.Length - "OrderType".Length);
         // An opening fill with no order type is labeled Entry so the journal can tell entries from
         // exits.
-        if (string.IsNullOrWhiteSpace(cleanOt) && isOpeningFill) cleanOt = "Entry";
+        if (string.IsNullOrWhiteSpace(orderType) && isOpeningFill) orderType = "Entry";
 
         ExecutionLogger.LogExecution(new TradeExecution
         {
@@ -231,7 +230,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             Platform = "Quantower",
             AccountID = accountId,
             Instrument = instrument,
-            OrderType = cleanOt,
+            OrderType = orderType,
             Side = side,
             Quantity = quantity,
             Price = price,
@@ -289,10 +288,10 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         recentFollowerPositionTicks[key] = DateTime.UtcNow.Ticks;
     }
 
-    private bool IsFollowerPositionRecentlyChanged(string accountId, string symbolName)
+    private bool IsFollowerPositionRecentlyChanged(string accountName, string symbolName)
     {
-        if (string.IsNullOrWhiteSpace(accountId) || string.IsNullOrWhiteSpace(symbolName)) return false;
-        var key = accountId + "|" + symbolName;
+        if (string.IsNullOrWhiteSpace(accountName) || string.IsNullOrWhiteSpace(symbolName)) return false;
+        var key = accountName + "|" + symbolName;
         if (!recentFollowerPositionTicks.TryGetValue(key, out var ticks)) return false;
         var ageMs = (DateTime.UtcNow.Ticks - ticks) / (double)TimeSpan.TicksPerMillisecond;
         // The window is the larger of the follower grace and the reconcile grace plus quiet

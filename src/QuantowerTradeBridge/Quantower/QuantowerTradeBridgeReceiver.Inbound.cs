@@ -835,8 +835,8 @@ namespace QuantowerTradeBridge.Quantower
 
                 // Ids are stored with the same "QTB_QT_" prefix that LoadLoggedTradeIdsOnStartup
                 // filters on, so both paths look in the same dedup set.
-                var syncId = "QTB_QT_" + tradeId;
-                var failures = tradeLogFailureCounts.AddOrUpdate(syncId, 1, (_, count) => count + 1);
+                var executionId = "QTB_QT_" + tradeId;
+                var failures = tradeLogFailureCounts.AddOrUpdate(executionId, 1, (_, count) => count + 1);
                 // After the third failure the id stays in loggedTradeIds, so the trade is not
                 // retried again. The count lasts for the life of the process: for example,
                 // failures 1 to 3 release the id, and failure 4 keeps it blocked.
@@ -847,7 +847,7 @@ namespace QuantowerTradeBridge.Quantower
 
                 lock (loggedTradeIdsLock)
                 {
-                    loggedTradeIds.Remove(syncId);
+                    loggedTradeIds.Remove(executionId);
                 }
             }
             catch

@@ -208,10 +208,10 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             }
             else if (!state.Disabled)
             {
-                string? contracts = profile.ContractLimit > 0 && profile.ContractWarningBuffer > 0 && figures.CurrentMiniContracts >= profile.ContractLimit - profile.ContractWarningBuffer
+                string? contractWarning = profile.ContractLimit > 0 && profile.ContractWarningBuffer > 0 && figures.CurrentMiniContracts >= profile.ContractLimit - profile.ContractWarningBuffer
                     ? figures.CurrentMiniContracts.ToString("0.##", CultureInfo.InvariantCulture) + " mini contracts of the limit " + profile.ContractLimit.ToString("0.##", CultureInfo.InvariantCulture)
                     : null;
-                string? current = near != null ? "Near the risk limit: " + near : contracts;
+                string? current = near != null ? "Near the risk limit: " + near : contractWarning;
                 if (current != null)
                 {
                     warning = state.RiskStatus == "Warning" ? null : current;

@@ -85,9 +85,9 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         // positive for buy and negative for sell.
         if (message.Action == OrderAction.SUBMIT && message.Quantity > 1e-7)
         {
-            double sign = IsBuySide(message.Side) ? Math.Abs(message.Quantity) : -Math.Abs(message.Quantity);
-            quantowerLeaderEntryCoverageByOrder[message.LeaderOrderID] = new QuantowerLeaderEntryCoverage(message.Instrument, sign);
-            Audit("Q_LEADER_ENTRY_COVERAGE_ADD leaderOrder=" + message.LeaderOrderID + " instrument=" + message.Instrument + " signedQty=" + sign.ToString("0.########", CultureInfo.InvariantCulture));
+            double signedQuantity = IsBuySide(message.Side) ? Math.Abs(message.Quantity) : -Math.Abs(message.Quantity);
+            quantowerLeaderEntryCoverageByOrder[message.LeaderOrderID] = new QuantowerLeaderEntryCoverage(message.Instrument, signedQuantity);
+            Audit("Q_LEADER_ENTRY_COVERAGE_ADD leaderOrder=" + message.LeaderOrderID + " instrument=" + message.Instrument + " signedQty=" + signedQuantity.ToString("0.########", CultureInfo.InvariantCulture));
         }
         else if (message.Action == OrderAction.CANCEL &&
                  quantowerLeaderEntryCoverageByOrder.TryGetValue(message.LeaderOrderID, out QuantowerLeaderEntryCoverage? coverage))
