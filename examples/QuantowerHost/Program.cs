@@ -19,7 +19,7 @@ foreach (var symbol in setup.Symbols) core.AddSymbol(symbol);
 
 core.OrderAdded += order =>
 {
-    order.Updated += o => Print("ORDER_UPDATED " + Describe((Order)o));
+    order.Updated += o => Print("ORDER_UPDATED " + Describe(o));
     Print("ORDER_ADDED " + Describe(order));
 };
 core.OrderRemoved += order => Print("ORDER_REMOVED " + Describe(order));
@@ -83,17 +83,17 @@ while ((line = Console.ReadLine()) != null)
                 break;
             case "account":
                 // account <account> <balance|cash|netliq|buyingpower> <value>: the broker's figures for the account.
-                var figures = FindAccount(words[1]);
+                var account = FindAccount(words[1]);
                 var figure = Number(words[3]);
                 switch (words[2].ToLowerInvariant())
                 {
-                    case "balance": figures.Balance = figure; break;
-                    case "cash": figures.CashValue = figure; break;
-                    case "netliq": figures.NetLiquidation = figure; break;
-                    case "buyingpower": figures.BuyingPower = figure; break;
+                    case "balance": account.Balance = figure; break;
+                    case "cash": account.CashValue = figure; break;
+                    case "netliq": account.NetLiquidation = figure; break;
+                    case "buyingpower": account.BuyingPower = figure; break;
                     default: throw new InvalidOperationException("no account figure " + words[2]);
                 }
-                Print("ACCOUNT " + figures.Name + " balance=" + figures.Balance + " cash=" + figures.CashValue + " netliq=" + figures.NetLiquidation + " buyingpower=" + figures.BuyingPower);
+                Print("ACCOUNT " + account.Name + " balance=" + account.Balance + " cash=" + account.CashValue + " netliq=" + account.NetLiquidation + " buyingpower=" + account.BuyingPower);
                 break;
             case "orders":
                 foreach (var order in core.Orders) Print("  " + Describe(order));

@@ -366,8 +366,7 @@ public sealed class Core
             if (Math.Abs(after) > 1e-9 && Math.Sign(after) == Math.Sign(heldSigned))
             {
                 position.Quantity = Math.Abs(after);
-                Position updated = position;
-                events.Add(updated.RaiseUpdated);
+                events.Add(position.RaiseUpdated);
             }
             else
             {
@@ -386,8 +385,7 @@ public sealed class Core
             position.OpenPrice = (position.OpenPrice * position.Quantity + price * order.TotalQuantity) / (position.Quantity + order.TotalQuantity);
             position.Quantity += order.TotalQuantity;
             AddTrade(order, order.TotalQuantity, price, 0, PositionImpactType.Opening);
-            Position updated = position;
-            events.Add(updated.RaiseUpdated);
+            events.Add(position.RaiseUpdated);
         }
 
         if (position == null && Math.Abs(after) > 1e-9 && (heldSigned == 0 || Math.Sign(after) != Math.Sign(heldSigned)))
