@@ -205,7 +205,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         }
         // activeBracketPlacements is checked as well. An execution being placed has already been
         // removed from pendingBracketExecutions but has not reached the broker yet.
-        foreach (var execution in System.Linq.Enumerable.Concat(pendingBracketExecutions.Values, activeBracketPlacements.Values))
+        foreach (var execution in Enumerable.Concat(pendingBracketExecutions.Values, activeBracketPlacements.Values))
         {
             if (execution?.Pending is null || !execution.Pending.AccountId.Equals(accountId, StringComparison.OrdinalIgnoreCase))
             {
@@ -235,7 +235,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                 candidatePairs.Add(pending);
             }
         }
-        foreach (var execution in System.Linq.Enumerable.Concat(pendingBracketExecutions.Values, activeBracketPlacements.Values))
+        foreach (var execution in Enumerable.Concat(pendingBracketExecutions.Values, activeBracketPlacements.Values))
         {
             if (execution?.Pending is not null && execution.Pending.AccountId.Equals(profile.AccountID, StringComparison.OrdinalIgnoreCase))
             {
@@ -300,7 +300,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     return true;
                 }
             }
-            foreach (var execution in System.Linq.Enumerable.Concat(pendingBracketExecutions.Values, activeBracketPlacements.Values))
+            foreach (var execution in Enumerable.Concat(pendingBracketExecutions.Values, activeBracketPlacements.Values))
             {
                 if (execution?.Pending is null || !execution.Pending.AccountId.Equals(profile.AccountID, StringComparison.OrdinalIgnoreCase))
                 {

@@ -20,7 +20,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         if (account is null) return;
 
         // Skip while a flatten is in flight or reconciliation is suppressed
-        if (System.Threading.Volatile.Read(ref emergencyFlattenInFlight) == 1 || IsReconciliationSuppressed())
+        if (Volatile.Read(ref emergencyFlattenInFlight) == 1 || IsReconciliationSuppressed())
         {
             return;
         }

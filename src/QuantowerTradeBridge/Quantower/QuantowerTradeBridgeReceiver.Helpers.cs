@@ -240,7 +240,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            File.WriteAllText(temp, JsonSerializer.Serialize(value, TradeBridge.Shared.ControlCenterJson.Options), Encoding.UTF8);
+            File.WriteAllText(temp, JsonSerializer.Serialize(value, ControlCenterJson.Options), Encoding.UTF8);
             MoveFileWithRetry(temp, path);
         }
         catch
@@ -1059,7 +1059,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
             return string.Empty;
         }
 
-        var builder = new System.Text.StringBuilder(value.Length);
+        var builder = new StringBuilder(value.Length);
         foreach (var ch in value)
         {
             if (char.IsLetterOrDigit(ch))

@@ -347,7 +347,7 @@ namespace QuantowerTradeBridge.Quantower
             {
                 // The subscribe time is recorded first. CountDailyTradeForNewPosition uses it for
                 // the startup grace period that covers positions reported just after subscribing.
-                System.Threading.Interlocked.Exchange(ref followerEventsSubscribedUtcTicks, DateTime.UtcNow.Ticks);
+                Interlocked.Exchange(ref followerEventsSubscribedUtcTicks, DateTime.UtcNow.Ticks);
                 Core.Instance.PositionAdded += OnFollowerPositionAdded;
                 Core.Instance.PositionRemoved += OnFollowerPositionRemoved;
                 foreach (var position in Core.Instance.Positions.ToArray())
@@ -529,7 +529,7 @@ namespace QuantowerTradeBridge.Quantower
                 if (position == null || account == null || symbol == null) return;
                 var positionId = position.Id ?? string.Empty;
                 var journalKey = FollowerPositionJournalKey(account, symbol);
-                var subscribedUtcTicks = System.Threading.Interlocked.Read(ref followerEventsSubscribedUtcTicks);
+                var subscribedUtcTicks = Interlocked.Read(ref followerEventsSubscribedUtcTicks);
                 var subscribedSeconds = subscribedUtcTicks <= 0
                     ? 0
                     : TimeSpan.FromTicks(DateTime.UtcNow.Ticks - subscribedUtcTicks).TotalSeconds;
@@ -574,12 +574,12 @@ namespace QuantowerTradeBridge.Quantower
                     MarkFollowerPositionChanged(account, symbol, true);
                     CancelEmergencyStopLoss(account, symbol);
                     QueueTradeHistorySync(account, symbol);
-                    System.Threading.Tasks.Task.Run(async () =>
+                    Task.Run(async () =>
                     {
                         // Waits six seconds before dropping the per-position journal state, so a
                         // fill that closes and at once reopens the same account and symbol keeps
                         // its state. The net position is checked again after the wait.
-                        await System.Threading.Tasks.Task.Delay(6000);
+                        await Task.Delay(6000);
                         var followerPositionKey = FollowerPositionJournalKey(account, symbol);
                         try
                         {
@@ -666,7 +666,7 @@ namespace QuantowerTradeBridge.Quantower
                     return;
                 }
 
-                var lines = TradeBridge.Shared.SharedFileReader.ReadAllLines(journalPath);
+                var lines = SharedFileReader.ReadAllLines(journalPath);
                 var count = 0;
                 foreach (var line in lines)
                 {

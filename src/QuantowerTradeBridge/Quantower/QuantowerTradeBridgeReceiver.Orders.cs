@@ -296,7 +296,7 @@ namespace QuantowerTradeBridge.Quantower
             });
         }
 
-        private TradingPlatform.BusinessLayer.PlaceOrderRequestParameters BuildOrderRequest(
+        private PlaceOrderRequestParameters BuildOrderRequest(
             TradeMessage message,
             Account account,
             Symbol symbol,
@@ -321,7 +321,7 @@ namespace QuantowerTradeBridge.Quantower
                 return null;
             }
 
-            return new TradingPlatform.BusinessLayer.PlaceOrderRequestParameters
+            return new PlaceOrderRequestParameters
             {
                 Account = account,
                 Symbol = symbol,
@@ -340,7 +340,7 @@ namespace QuantowerTradeBridge.Quantower
         private string ResolveOrderTypeId(
             TradeMessage message,
             Symbol symbol,
-            TradingPlatform.BusinessLayer.Side side,
+            Side side,
             out double price,
             out double triggerPrice)
         {
@@ -371,7 +371,7 @@ namespace QuantowerTradeBridge.Quantower
 
                 // A buy is compared with the ask and a sell with the bid, which is the price that
                 // order would actually trade at.
-                var market = side == TradingPlatform.BusinessLayer.Side.Buy ? symbol.Ask : symbol.Bid;
+                var market = side == Side.Buy ? symbol.Ask : symbol.Bid;
                 // The symbol's tick size is preferred, with the tick size at the limit price as
                 // the fallback. If either the market price or the tick is unusable, the plain
                 // limit is sent without protection.
@@ -391,7 +391,7 @@ namespace QuantowerTradeBridge.Quantower
                 // The market has moved past the limit when the ask is above a buy limit or the bid
                 // is below a sell limit. Example: a buy limit of 100.00, an ask of 100.75 and a
                 // tick of 0.25 give 3 ticks past, which is rejected if MaxSlippageTicks is 2.
-                var chasePast = side == TradingPlatform.BusinessLayer.Side.Buy ? market > limit : market < limit;
+                var chasePast = side == Side.Buy ? market > limit : market < limit;
                 if (chasePast && tick > 0)
                 {
                     var ticksPast = Math.Abs(market - limit) / tick;
@@ -429,7 +429,7 @@ namespace QuantowerTradeBridge.Quantower
         }
 
         private bool PlaceOrdersAsNativeOco(
-            System.Collections.Generic.ICollection<TradingPlatform.BusinessLayer.PlaceOrderRequestParameters> requests)
+            ICollection<PlaceOrderRequestParameters> requests)
         {
             if (!nativeOcoEnabled)
             {
@@ -445,7 +445,7 @@ namespace QuantowerTradeBridge.Quantower
                 // any overload whose first parameter accepts an ICollection of requests and whose
                 // second is an enum. Only that overload shape is accepted; other overloads are
                 // ignored.
-                var method = typeof(TradingPlatform.BusinessLayer.Core)
+                var method = typeof(Core)
                     .GetMethods()
                     .FirstOrDefault(m =>
                     {
@@ -456,7 +456,7 @@ namespace QuantowerTradeBridge.Quantower
 
                         var parameters = m.GetParameters();
                         return parameters.Length == 2 &&
-                               typeof(System.Collections.Generic.ICollection<TradingPlatform.BusinessLayer.PlaceOrderRequestParameters>)
+                               typeof(ICollection<PlaceOrderRequestParameters>)
                                    .IsAssignableFrom(parameters[0].ParameterType) &&
                                parameters[1].ParameterType.IsEnum;
                     });
@@ -469,7 +469,7 @@ namespace QuantowerTradeBridge.Quantower
                 // The enum argument is resolved from the parameter's own type, so the OCO value is
                 // looked up at run time instead of being compiled against a fixed enum.
                 var enumValue = ResolveOcoEnumValue(method.GetParameters()[1].ParameterType);
-                var result = method.Invoke(TradingPlatform.BusinessLayer.Core.Instance, new object[] { requests, enumValue });
+                var result = method.Invoke(Core.Instance, new object[] { requests, enumValue });
                 // If the method returns a Task, it is waited on synchronously and its Result is
                 // read by reflection, which covers both a Task and a Task of a result type with
                 // one path.
@@ -513,31 +513,31 @@ namespace QuantowerTradeBridge.Quantower
                 return false;
             }
 
-            if (typeof(TradingPlatform.BusinessLayer.TradingOperationResult).IsAssignableFrom(returnType))
+            if (typeof(TradingOperationResult).IsAssignableFrom(returnType))
             {
                 return true;
             }
 
             if (returnType.IsArray &&
-                typeof(TradingPlatform.BusinessLayer.TradingOperationResult).IsAssignableFrom(returnType.GetElementType()))
+                typeof(TradingOperationResult).IsAssignableFrom(returnType.GetElementType()))
             {
                 return true;
             }
 
-            return typeof(System.Collections.Generic.IEnumerable<TradingPlatform.BusinessLayer.TradingOperationResult>)
+            return typeof(IEnumerable<TradingOperationResult>)
                 .IsAssignableFrom(returnType);
         }
 
         private bool InterpretPlaceOrdersResult(object result)
         {
-            var single = result as TradingPlatform.BusinessLayer.TradingOperationResult;
+            var single = result as TradingOperationResult;
             if (single != null)
             {
                 Audit("OCO_INVOKE result=" + ResultText(single));
                 return IsSuccess(single);
             }
 
-            var typed = result as System.Collections.Generic.IEnumerable<TradingPlatform.BusinessLayer.TradingOperationResult>;
+            var typed = result as IEnumerable<TradingOperationResult>;
             if (typed != null)
             {
                 return InterpretPlaceOrdersResults(typed);
@@ -549,10 +549,10 @@ namespace QuantowerTradeBridge.Quantower
             var untyped = result as System.Collections.IEnumerable;
             if (untyped != null)
             {
-                var collected = new System.Collections.Generic.List<TradingPlatform.BusinessLayer.TradingOperationResult>();
+                var collected = new List<TradingOperationResult>();
                 foreach (var item in untyped)
                 {
-                    var r = item as TradingPlatform.BusinessLayer.TradingOperationResult;
+                    var r = item as TradingOperationResult;
                     if (r != null)
                     {
                         collected.Add(r);
@@ -574,14 +574,14 @@ namespace QuantowerTradeBridge.Quantower
         /// leg succeeded. An empty sequence returns false and is audited separately.
         /// </summary>
         private bool InterpretPlaceOrdersResults(
-            System.Collections.Generic.IEnumerable<TradingPlatform.BusinessLayer.TradingOperationResult> results)
+            IEnumerable<TradingOperationResult> results)
         {
             bool anyLeg = false, allSuccess = true;
             int index = 0;
             foreach (var inner in results)
             {
                 anyLeg = true;
-                Audit("OCO_INVOKE_LEG index=" + index.ToString(System.Globalization.CultureInfo.InvariantCulture) + " result=" + ResultText(inner));
+                Audit("OCO_INVOKE_LEG index=" + index.ToString(CultureInfo.InvariantCulture) + " result=" + ResultText(inner));
                 if (!IsSuccess(inner))
                 {
                     allSuccess = false;
@@ -602,7 +602,7 @@ namespace QuantowerTradeBridge.Quantower
         /// "QTB|mapKey" comment, so a retry can detect that an earlier attempt reached the broker.
         /// The comparison is ordinal and exact, and the first match wins.
         /// </summary>
-        private static string FindLiveOrderIdForRequest(TradingPlatform.BusinessLayer.PlaceOrderRequestParameters request)
+        private static string FindLiveOrderIdForRequest(PlaceOrderRequestParameters request)
         {
             try
             {
@@ -613,7 +613,7 @@ namespace QuantowerTradeBridge.Quantower
 
                 // The order list is copied with ToArray before iterating, so changes to the live
                 // collection during the scan do not break the loop.
-                foreach (var existingOrder in TradingPlatform.BusinessLayer.Core.Instance.Orders.ToArray())
+                foreach (var existingOrder in Core.Instance.Orders.ToArray())
                 {
                     if (!SameAccount(GetAccount(existingOrder), request.Account))
                     {
@@ -656,7 +656,7 @@ namespace QuantowerTradeBridge.Quantower
         private void PlaceBracketFallbackOrder(
             ScaledTradeLeg leg,
             FollowerAccountProfile profile,
-            TradingPlatform.BusinessLayer.PlaceOrderRequestParameters request)
+            PlaceOrderRequestParameters request)
         {
             if (request.Account != null && request.Symbol != null)
             {
@@ -670,7 +670,7 @@ namespace QuantowerTradeBridge.Quantower
 
             var submittedTicks = DateTime.UtcNow.Ticks;
             var submitWatch = Stopwatch.StartNew();
-            var result = TradingPlatform.BusinessLayer.Core.Instance.PlaceOrder(request);
+            var result = Core.Instance.PlaceOrder(request);
             submitWatch.Stop();
 
             var resultText = ResultText(result);
@@ -732,7 +732,7 @@ namespace QuantowerTradeBridge.Quantower
                     }
                 }
 
-                result = TradingPlatform.BusinessLayer.Core.Instance.PlaceOrder(request);
+                result = Core.Instance.PlaceOrder(request);
                 resultText = ResultText(result);
                 if (IsSuccess(result))
                 {
@@ -788,7 +788,7 @@ namespace QuantowerTradeBridge.Quantower
                 // Two records are written together, "Submitted" stamped before the send and
                 // "Accepted" stamped now, and both share the measured local dispatch time. They
                 // are written only when a follower order id is known.
-                TradeBridge.Shared.ExecutionLogger.LogLatency(new TradeBridge.Shared.OrderLatencyRecord
+                ExecutionLogger.LogLatency(new OrderLatencyRecord
                 {
                     OrderId = followerOrderId,
                     ParentLeaderOrderId = leg.Message.LeaderOrderID,
@@ -802,7 +802,7 @@ namespace QuantowerTradeBridge.Quantower
                     Multiplier = multiplier,
                     LocalDispatchMs = submitWatch.Elapsed.TotalMilliseconds,
                 });
-                TradeBridge.Shared.ExecutionLogger.LogLatency(new TradeBridge.Shared.OrderLatencyRecord
+                ExecutionLogger.LogLatency(new OrderLatencyRecord
                 {
                     OrderId = followerOrderId,
                     ParentLeaderOrderId = leg.Message.LeaderOrderID,
@@ -900,7 +900,7 @@ namespace QuantowerTradeBridge.Quantower
                 price = message.LimitPrice > 0 ? message.LimitPrice : message.StopPrice;
             }
 
-            TradeBridge.Shared.ExecutionLogger.LogLatency(new TradeBridge.Shared.OrderLatencyRecord
+            ExecutionLogger.LogLatency(new OrderLatencyRecord
             {
                 OrderId = orderId,
                 ParentLeaderOrderId = leaderOrderId,
@@ -981,7 +981,7 @@ namespace QuantowerTradeBridge.Quantower
                     price = message.LimitPrice > 0 ? message.LimitPrice : message.StopPrice;
                 }
 
-                TradeBridge.Shared.ExecutionLogger.LogLatency(new TradeBridge.Shared.OrderLatencyRecord
+                ExecutionLogger.LogLatency(new OrderLatencyRecord
                 {
                     OrderId = orderId,
                     ParentLeaderOrderId = leaderOrderId,

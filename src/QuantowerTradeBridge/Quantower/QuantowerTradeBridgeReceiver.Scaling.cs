@@ -49,7 +49,7 @@ namespace QuantowerTradeBridge.Quantower
         private IReadOnlyList<ScaledTradeLeg> CapProtectiveModifyLegsToFollowerPositions(
             TradeMessage message,
             FollowerAccountProfile profile,
-            TradingPlatform.BusinessLayer.Account account,
+            Account account,
             IReadOnlyList<ScaledTradeLeg> desiredLegs)
         {
             if (message == null || profile == null || account == null || desiredLegs == null || desiredLegs.Count == 0)
@@ -232,7 +232,7 @@ namespace QuantowerTradeBridge.Quantower
         private void RebuildFollowerOrderSet(
             string leaderOrderId,
             FollowerAccountProfile profile,
-            TradingPlatform.BusinessLayer.Account account,
+            Account account,
             IReadOnlyList<ScaledTradeLeg> desiredLegs,
             string reason)
         {

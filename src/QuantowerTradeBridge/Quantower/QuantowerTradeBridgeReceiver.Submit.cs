@@ -523,7 +523,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
 
         long submittedAt = DateTime.UtcNow.Ticks;
         Stopwatch dispatchStopwatch = Stopwatch.StartNew();
-        TradingPlatform.BusinessLayer.TradingOperationResult result = Core.Instance.PlaceOrder(request);
+        TradingOperationResult result = Core.Instance.PlaceOrder(request);
         dispatchStopwatch.Stop();
         string outcomeText = ResultText(result);
 
