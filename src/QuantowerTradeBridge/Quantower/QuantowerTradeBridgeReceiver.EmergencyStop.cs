@@ -241,10 +241,10 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     continue;
                 }
 
-                // An order counts as a stop when its type id is "Stop" or it has a positive
+                // An order counts as a stop when its type id is OrderType.Stop or it has a positive
                 // trigger price, so stop-limit style orders also count.
                 string? orderTypeId = ReadProperty<string?>(order, "OrderTypeId");
-                if (orderTypeId != null && orderTypeId.Equals("Stop", StringComparison.OrdinalIgnoreCase))
+                if (orderTypeId != null && orderTypeId.Equals(OrderType.Stop, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }

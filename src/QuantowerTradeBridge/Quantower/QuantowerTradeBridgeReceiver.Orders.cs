@@ -351,13 +351,13 @@ namespace QuantowerTradeBridge.Quantower
 
             if (message.OrderType == TargetOrderType.MARKET)
             {
-                return "Market";
+                return OrderType.Market;
             }
 
             if (message.OrderType == TargetOrderType.STOP)
             {
                 triggerPrice = symbol.RoundPriceToTickSize(message.StopPrice, double.NaN);
-                return "Stop";
+                return OrderType.Stop;
             }
 
             if (message.OrderType == TargetOrderType.LIMIT)
@@ -366,7 +366,7 @@ namespace QuantowerTradeBridge.Quantower
                 if (!EnableLimitChaseProtection)
                 {
                     price = limit;
-                    return "Limit";
+                    return OrderType.Limit;
                 }
 
                 // A buy is compared with the ask and a sell with the bid, which is the price that
@@ -385,7 +385,7 @@ namespace QuantowerTradeBridge.Quantower
                         " side=" + side +
                         " marketPrice=" + market.ToString(CultureInfo.InvariantCulture) +
                         " tickSize=" + tick.ToString(CultureInfo.InvariantCulture));
-                    return "Limit";
+                    return OrderType.Limit;
                 }
 
                 // The market has moved past the limit when the ask is above a buy limit or the bid
@@ -413,19 +413,19 @@ namespace QuantowerTradeBridge.Quantower
                     // re-priced at the current market price rounded to the tick.
                     if (CrossedLimitToMarket)
                     {
-                        return "Market";
+                        return OrderType.Market;
                     }
 
                     price = symbol.RoundPriceToTickSize(market, double.NaN);
-                    return "Limit";
+                    return OrderType.Limit;
                 }
 
                 price = limit;
-                return "Limit";
+                return OrderType.Limit;
             }
 
             // Any order type not listed above is sent as a market order.
-            return "Market";
+            return OrderType.Market;
         }
 
         private bool PlaceOrdersAsNativeOco(
@@ -680,7 +680,7 @@ namespace QuantowerTradeBridge.Quantower
             string existingOrderId = null;
             // Market orders are flagged for the retry policy, which decides from the result text
             // whether retrying is allowed and whether to check for an existing order first.
-            var isMarketOrder = string.Equals(request.OrderTypeId, "Market", StringComparison.OrdinalIgnoreCase);
+            var isMarketOrder = string.Equals(request.OrderTypeId, OrderType.Market, StringComparison.OrdinalIgnoreCase);
             while (!IsSuccess(result) && attempt < maxRetries)
             {
                 var decision = PlaceRetryPolicy.Decide(resultText, isMarketOrder);

@@ -531,7 +531,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         // result did not reveal an existing live bridge order.
         int placeRetry = 0;
         string? recoveredOrderId = null;
-        bool isMarketRequest = string.Equals(request.OrderTypeId, "Market", StringComparison.OrdinalIgnoreCase);
+        bool isMarketRequest = string.Equals(request.OrderTypeId, OrderType.Market, StringComparison.OrdinalIgnoreCase);
         // At most two retries follow the first attempt, so PlaceOrder runs at most three times;
         // the policy decides per failure text whether another try is allowed, and market requests
         // are passed so it can treat them differently.
