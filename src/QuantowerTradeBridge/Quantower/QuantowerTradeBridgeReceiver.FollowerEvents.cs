@@ -697,8 +697,6 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
 
             // A missing Side defaults to Buy.
             string filledSide = ReadProperty<object>(order, "Side")?.ToString() ?? "Buy";
-            var orderType = ReadProperty<object>(order, "OrderType");
-            GetCleanOrderTypeName(orderType);
 
             // Correlate signal id
             var comment = ReadProperty<object>(order, "Comment")?.ToString() ?? string.Empty;

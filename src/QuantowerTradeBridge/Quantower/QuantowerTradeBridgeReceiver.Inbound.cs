@@ -300,7 +300,7 @@ namespace QuantowerTradeBridge.Quantower
             catch (Exception ex)
             {
                 Audit("Q_LEADER_SUBSCRIBE_ERROR error=" + ex.Message);
-                RaiseAlert(BridgeAlertSeverity.Critical, "Q_LEADER_SUBSCRIBE_ERROR", quantowerLeaderAccount, String.Empty, "Cannot subscribe to Quantower leader events: " + ex.Message, false);
+                RaiseAlert(BridgeAlertSeverity.Critical, "Q_LEADER_SUBSCRIBE_ERROR", quantowerLeaderAccount, string.Empty, "Cannot subscribe to Quantower leader events: " + ex.Message, false);
             }
         }
 

@@ -74,9 +74,6 @@ namespace QuantowerTradeBridge.Quantower
                 var leaderAbsolute = Math.Floor(Math.Abs(message.PositionSizeSync));
                 if (message.Quantity < leaderAbsolute)
                 {
-                    // Leader snapshots whose post-event quantity collapses
-                    // below the leader's remaining bracket quantity are not
-                    // capped (target everything-open) in that shape.
                     return desiredLegs;
                 }
             }

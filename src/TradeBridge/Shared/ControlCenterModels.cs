@@ -6,8 +6,9 @@ using System.Text.Json.Serialization;
 namespace TradeBridge.Shared;
 
 /// <summary>
-/// The files the receiver shares with the Control Center. ControlCenterSimpleJson writes the
-/// status, alerts and acks by hand; Options serializes the same shapes with enums as names.
+/// The files the receiver shares with the Control Center. ControlCenterSimpleJson reads the
+/// heartbeat and commands and writes the status by hand; Options serializes the alerts, acks and
+/// risk state with enums as names.
 /// </summary>
 public static class ControlCenterJson
 {
