@@ -1,11 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO.Pipes;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text.Json;
 using TradingPlatform.BusinessLayer;
 using TradeBridge.Shared;
 

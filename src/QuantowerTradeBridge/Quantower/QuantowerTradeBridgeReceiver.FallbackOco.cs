@@ -1,4 +1,4 @@
-using System; using System.Collections.Concurrent; using System.Collections.Generic; using System.Diagnostics; using System.Globalization; using System.IO; using System.IO.Pipes; using System.Linq; using System.Text; using System.Text.Json; using System.Threading; using TradeBridge.Shared; using TradingPlatform.BusinessLayer;
+using System; using System.Collections.Generic; using System.Globalization; using System.Linq; using System.Threading; using TradeBridge.Shared; using TradingPlatform.BusinessLayer;
 namespace QuantowerTradeBridge.Quantower
 {
 public sealed partial class QuantowerTradeBridgeReceiver : Strategy

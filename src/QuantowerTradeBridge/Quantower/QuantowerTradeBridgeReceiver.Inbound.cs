@@ -1,17 +1,13 @@
 namespace QuantowerTradeBridge.Quantower
 {
     using System;
-    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Globalization;
     using System.IO;
     using System.IO.Pipes;
     using System.Linq;
-    using System.Runtime.InteropServices;
-    using System.Security.Cryptography;
     using System.Text;
-    using System.Text.Json;
     using System.Threading;
     using System.Threading.Tasks;
     using TradeBridge.Shared;

@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO.Pipes;
 using System.Linq;
-using System.Text.Json;
 using System.Threading;
 using TradingPlatform.BusinessLayer;
 using TradeBridge.Shared;
