@@ -605,7 +605,6 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                     placedSingleBracketLegs[MapKey(pending.ParentLeaderOrderId, profile.AccountID) + "|" + execution.LegSymbol] = pending;
                     continue;
                 }
-                {
                 PlaceOrderRequestParameters? stopRequest = BuildOrderRequest(stopLeg.Message, account, symbol, stopLeg.MapKey, ocoGroup);
                 PlaceOrderRequestParameters? targetRequest = BuildOrderRequest(targetLeg.Message, account, symbol, targetLeg.MapKey, ocoGroup);
                 if (stopRequest is null || targetRequest is null)
@@ -644,7 +643,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                 }
                 else
                 {
-                PlaceBracketFallbackOrder(stopLeg, profile, stopRequest);
+                    PlaceBracketFallbackOrder(stopLeg, profile, stopRequest);
                 }
                 if (IsLegAlreadyPlaced(targetLeg))
                 {
@@ -652,7 +651,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                 }
                 else
                 {
-                PlaceBracketFallbackOrder(targetLeg, profile, targetRequest);
+                    PlaceBracketFallbackOrder(targetLeg, profile, targetRequest);
                 }
                 // A fresh record is registered for the OCO group. It is built from the legs as
                 // they are now, not from the shared pending object.
@@ -660,7 +659,6 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
                 fallbackRecord.StopLeg = stopLeg;
                 fallbackRecord.TargetLeg = targetLeg;
                 RegisterFallbackOcoGroup(fallbackRecord, profile.AccountID, execution.LegSymbol);
-                }
             }
             catch (Exception ex)
             {

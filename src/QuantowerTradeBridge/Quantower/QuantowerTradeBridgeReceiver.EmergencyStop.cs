@@ -310,7 +310,7 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
     private static bool IsWorkingOrder(Order order)
     {
         if (order is null) return false;
-        string statusText = ReadProperty<object?>(order, "Status")?.ToString() ?? string.Empty;
+        string statusText = OrderStatusText(order);
         // Any status other than these four terminal ones counts as working, including an empty or
         // unknown status.
         return !statusText.Equals("Filled", StringComparison.OrdinalIgnoreCase)

@@ -69,18 +69,14 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         if(stopVisible && targetVisible) return;
         bool stopFilled=false;
         bool targetFilled=false;
-        bool stopCancelled=false;
-        bool targetCancelled=false;
         string removedStatus;
         if(!stopVisible && group.StopOrderId!=null && RemovedOrderStatuses.TryGetValue(group.StopOrderId,out removedStatus))
         {
             if(removedStatus.Equals("Filled",StringComparison.OrdinalIgnoreCase)) stopFilled=true;
-            if(removedStatus.Equals("Cancelled",StringComparison.OrdinalIgnoreCase)) stopCancelled=true;
         }
         if(!targetVisible && group.TargetOrderId!=null && RemovedOrderStatuses.TryGetValue(group.TargetOrderId,out removedStatus))
         {
             if(removedStatus.Equals("Filled",StringComparison.OrdinalIgnoreCase)) targetFilled=true;
-            if(removedStatus.Equals("Cancelled",StringComparison.OrdinalIgnoreCase)) targetCancelled=true;
         }
         // When both legs have gone there is nothing left to cancel, so the group is dropped
         // without inferring a fill, even if one leg's removed status says Filled.
@@ -149,11 +145,6 @@ public sealed partial class QuantowerTradeBridgeReceiver : Strategy
         }
         ExpectedOrderState expected;
         ExpectedOrderStates.TryGetValue(mapKey,out expected);
-        if(account!=null && symbol!=null && expected!=null)
-        {
-            string journalKey=FollowerPositionJournalKey(account,symbol);
-            lastFollowerFilledSignalId[journalKey]=mapKey;
-        }
         // For the price, a stop leg usually has no limit price, so the trigger price is used
         // instead; if no expected state was stored, quantity and price are logged as 0.
         ExecutionLogger.LogLatency(new OrderLatencyRecord{ OrderId=orderId, ParentLeaderOrderId=leaderOrderId, AccountID=group.AccountID, Instrument=expected?.Instrument??group.Instrument, Platform="Quantower", State="Filled", TimestampUtcTicks=DateTime.UtcNow.Ticks, Quantity=expected==null?0:expected.Quantity, Price=expected==null?0:(expected.Price>0?expected.Price:expected.TriggerPrice), Multiplier=1 });
