@@ -463,8 +463,8 @@ namespace QuantowerTradeBridge.Quantower
 
         private void UnsubscribeAllQuotes()
         {
-            var symbols = new List<string>(subscribedSymbols.Keys);
-            foreach (var symbolId in symbols)
+            var symbolIds = new List<string>(subscribedSymbols.Keys);
+            foreach (var symbolId in symbolIds)
             {
                 // A symbol that no longer appears in Core.Instance.Symbols is skipped, but its id
                 // is still dropped by the Clear below.
